@@ -1,7 +1,7 @@
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using NorteNex;
-using MJ12commonLib;
+using Torrimex;
 using System.ComponentModel;
 
 

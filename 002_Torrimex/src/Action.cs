@@ -60,6 +60,15 @@ namespace Torrimex
 			return (byte)oBits.Data;
 		}
 
+		public ActionVersion(byte iData)
+		{
+			oBits=new BitVector32(iData);
+			oResponse=BitVector32.CreateSection((short)RESPONSE_MAX);
+			oBinData=BitVector32.CreateSection((short)BINDATA_MAX,oResponse);
+			oMajVer=BitVector32.CreateSection((short)MAJVER_MAX,oBinData);
+			oMinVer=BitVector32.CreateSection((short)MINVER_MAX,oMajVer);
+		}
+
 		private BitVector32 oBits;
 		private BitVector32.Section oResponse;
 		private BitVector32.Section oBinData;

@@ -16,6 +16,10 @@ namespace Torrimex
 		/// </summary>
 		Normal=50,
 		/// <summary>
+		/// low priority
+		/// </summary>
+		Low=75,
+		/// <summary>
 		/// long wait before processing
 		/// </summary>
 		Deferred=100

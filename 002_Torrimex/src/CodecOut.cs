@@ -224,6 +224,12 @@ namespace Torrimex
             return (iIndex==SUPER_INDEX_MARK);
         }
 
+        // set all bits at once
+        public void SetData(UInt16 iValue)
+        {
+            oBits=new BitVector32(iValue);
+        }
+
         // create parameter byte with predefined value
         public HKomParamByte(UInt16 iValue)
         {
@@ -453,6 +459,12 @@ namespace Torrimex
         public bool IsSuperIndex()
         {
             return (iIndex==SUPER_INDEX_MARK);
+        }
+
+        // set all bits at once
+        public void SetData(UInt16 iValue)
+        {
+            oBits=new BitVector32(iValue);
         }
 
         // create parameter byte with predefined value
@@ -689,6 +701,12 @@ namespace Torrimex
             return (iIndex==SUPER_INDEX_MARK);
         }
 
+
+        // set all bits at once
+        public void SetData(UInt16 iValue)
+        {
+            oBits=new BitVector32(iValue);
+        }
 
         // create parameter byte with predefined value
         public HKomMainByte(UInt16 iValue)

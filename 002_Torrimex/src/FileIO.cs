@@ -252,6 +252,7 @@ namespace Torrimex
 
 				case CompressionType.ZIP:
 					oStream=new ICSharpCode.SharpZipLib.Zip.ZipInputStream(oStream);
+					((ICSharpCode.SharpZipLib.Zip.ZipInputStream)oStream).GetNextEntry();
 					break;
 
 				case CompressionType.BZIP2:
@@ -391,6 +392,7 @@ namespace Torrimex
 
 				case CompressionType.ZIP:
 					oStream=new ICSharpCode.SharpZipLib.Zip.ZipInputStream(bResourceStream?oResStream:oFileStream);
+					((ICSharpCode.SharpZipLib.Zip.ZipInputStream)oStream).GetNextEntry();
 					break;
 
 				case CompressionType.BZIP2:
@@ -565,6 +567,8 @@ namespace Torrimex
 					if (bInMemoryMode)
 						oStream=new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(oMem);
 					else oStream=new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(oFileStream);
+					// the data goes into the archive's one entry, which reading opens again
+					((ICSharpCode.SharpZipLib.Zip.ZipOutputStream)oStream).PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(Path.GetFileNameWithoutExtension(sUNC)));
 					oBW=new BinaryWriter(oStream);
 					break;
 

@@ -167,6 +167,11 @@ internal partial class HKomLiteralByte
     return iIndex == SUPER_INDEX_MARK;
   }
 
+  public void SetData ( ushort iValue )
+  {
+    oBits = new BitVector32 ( iValue );
+  }
+
   public HKomLiteralByte ( ushort iValue )
   {
     uiSuperIndex = 0;

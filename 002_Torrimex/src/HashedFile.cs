@@ -151,10 +151,9 @@ namespace Torrimex
 		public void WriteLine(string sLine)
 		{
 			Write(sLine);
-			// The CRLF goes through Write, so it is hashed and counted in lDataLength, although
-			// the remarks above say otherwise. A written file's hash therefore differs from the
-			// hash of reading it back.
-			Write(Utils.CRLF);
+			// The CRLF bypasses the hash and lDataLength, so a written file hashes the same as
+			// reading it back.
+			oFileHandle.Write(Utils.CRLF);
 			lLines++;
 		}
 

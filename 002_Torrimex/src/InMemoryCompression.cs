@@ -113,6 +113,7 @@ namespace Torrimex
 
 				case CompressionType.ZIP:
 					oStream=new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(oMS);
+					((ICSharpCode.SharpZipLib.Zip.ZipOutputStream)oStream).PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("data"));
 					break;
 				default:
 					throw new Exception("Unsupported compression type: "+oType.ToString());
@@ -170,6 +171,7 @@ namespace Torrimex
 				
 				case CompressionType.ZIP:
 					oStream=new ICSharpCode.SharpZipLib.Zip.ZipInputStream(new MemoryStream(bBuffer,iOffset,iCount));
+					((ICSharpCode.SharpZipLib.Zip.ZipInputStream)oStream).GetNextEntry();
 					break;
 
 				default:

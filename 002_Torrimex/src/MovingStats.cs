@@ -45,6 +45,36 @@ namespace Torrimex
         }
 
         /// <summary>
+        /// Adds value to the slot of the current second; a new second takes the next slot, and when
+        /// slots run out the newest MOVE_WATER_MARK of them move to the front
+        /// </summary>
+        public void Add(int iValue)
+        {
+            long lNow = DateTime.Now.Ticks;
+
+            if (iPos > 0 && IsSameSecond(lTimeFrom[iPos], lNow))
+            {
+                iData[iPos] += iValue;
+                lTimeTo[iPos] = lNow;
+                return;
+            }
+
+            iPos++;
+
+            if (iPos >= iData.Length)
+            {
+                Array.Copy(lTimeFrom, iData.Length - MOVE_WATER_MARK, lTimeFrom, 1, MOVE_WATER_MARK);
+                Array.Copy(lTimeTo, iData.Length - MOVE_WATER_MARK, lTimeTo, 1, MOVE_WATER_MARK);
+                Array.Copy(iData, iData.Length - MOVE_WATER_MARK, iData, 1, MOVE_WATER_MARK);
+                iPos = MOVE_WATER_MARK + 1;
+            }
+
+            lTimeFrom[iPos] = lNow;
+            lTimeTo[iPos] = lNow;
+            iData[iPos] = iValue;
+        }
+
+        /// <summary>
         /// Walks back from iPos summing slots whose start time is within the last p_iLastSeconds;
         /// p_iMilliSecs is the span between the newest and oldest included slot end, or 1000 when
         /// nothing is summed.

@@ -50,7 +50,12 @@ namespace Torrimex
 		/// <summary>
 		/// ThreeBytes
 		/// </summary>
-		ThreeBytes=8
+		ThreeBytes=8,
+
+		/// <summary>
+		/// CRC64 hash keys
+		/// </summary>
+		CRC64=9
 	}
 
 
@@ -84,7 +89,11 @@ namespace Torrimex
 		/// Primary two bytes, since in the case of EVSARIA IDs, the first byte is always 0 and sharted 16 bit of the remaining bytes is a bucket ID..
 		/// 20 bit hashtable
 		/// </summary>
-		Bits20=5
+		Bits20=5,
+		/// <summary>
+		/// High 1048576 point
+		/// </summary>
+		High=6
 
 	}
 }

@@ -346,7 +346,75 @@ namespace Torrimex
 
                 #endregion
 
+        #region Construction
+        public TinyHashtable(object oSample, int iElements, TinyHashtableModel oModel)
+        {
+            // value type of the sample sets the size of stored values
+            if (oSample is byte)
+                VALUE_DATA_SIZE = 1;
+            else if (oSample is short || oSample is ushort)
+                VALUE_DATA_SIZE = 2;
+            else if (oSample is long || oSample is ulong)
+                VALUE_DATA_SIZE = 8;
+            else
+                VALUE_DATA_SIZE = 4;
+
+            bSigned = oSample is short || oSample is int || oSample is long;
+
+            switch (oModel)
+            {
+                case TinyHashtableModel.Small:
+                    HASH_BITS = 8;
+                    break;
+                case TinyHashtableModel.Medium:
+                    HASH_BITS = 16;
+                    break;
+                case TinyHashtableModel.Bits20:
+                case TinyHashtableModel.High:
+                    HASH_BITS = 20;
+                    break;
+                default:
+                    // larger models are capped at 24 bits: two int arrays of 2^32 entries would not fit in memory
+                    HASH_BITS = 24;
+                    break;
+            }
+
+            SHIFT_BITS = 32 - HASH_BITS;
+            KEY_DATA_SIZE = 12;
+            iMaxDataElements = 1000;
+
+            Init(VALUE_DATA_SIZE, iElements, TinyDataType.CRC64);
+        }
+        #endregion
+
         #region Add
+        public void Add(ulong ulHash, uint uiHashID, object oValue)
+        {
+            int iNewOffset = iKeysDataLength;
+            int iLastFound = -1;
+
+            if (iNewOffset + KEY_DATA_SIZE > bKeys.Length)
+                AllocBuffers((int)(iMaxDataElements * ALLOCATION_FACTOR) + 1);
+
+            // an item with this hash is already there: just set its value
+            int iKeyOffset = LocateItem(ulHash, uiHashID, ref iLastFound, iNewOffset);
+            if (iKeyOffset != -1)
+            {
+                WriteValue(iKeyOffset, oValue);
+                return;
+            }
+
+            if (iChainStartOffset[uiHashID] == -1)
+                iChainStartOffset[uiHashID] = iNewOffset;
+
+            WriteHashItemAt(iNewOffset, new HashItem(ulHash));
+            WriteValue(iNewOffset, oValue);
+
+            iKeysDataLength += KEY_DATA_SIZE;
+            iChainMarkStats[uiHashID]++;
+            _iCount++;
+        }
+
         // allow user to add items with no indication of HashID and set hash
         public void Add(string sKey,object iValue)
         {

@@ -1638,6 +1638,23 @@ namespace Torrimex
 		}
 
 		/// <summary>
+		/// Gets second level domain (last two parts) from a domain name, IP addresses are returned whole
+		/// </summary>
+		/// <param name="sDomain"></param>
+		/// <returns></returns>
+		public static string GetSecondLevelDomainFromDomain (string sDomain)
+		{
+			if (GetTopLevelDomainFromDomain (sDomain)=="ipaddr")
+				return sDomain;
+
+			int iDot = sDomain.LastIndexOf ('.');
+			if (iDot>0)
+				iDot = sDomain.LastIndexOf ('.', iDot-1);
+
+			return sDomain.Substring (iDot+1);
+		}
+
+		/// <summary>
 		/// Gets secord level domain from any URL
 		/// </summary>
 		/// <param name="sURL"></param>
@@ -1886,6 +1903,8 @@ namespace Torrimex
 
 		public void SplitInt (int iValue, ref ushort iDocIDpart1 , ref ushort iDocIDpart2 )
 		{
+			iDocIDpart1 = Numbers.GetIntPart1 (iValue);
+			iDocIDpart2 = Numbers.GetIntPart2 (iValue);
 		}
 	}
 }
