@@ -37,7 +37,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void FileIO_InMemoryFileAndSevenBitInts()
+		public void FileIO_InMemoryFileResourceAndSevenBitInts()
 		{
 			FileIO oOut=new FileIO();
 			oOut.OpenNewFileForWritingInMemory("memory.gz");
@@ -50,6 +50,13 @@ namespace Tests
 			string sLine="";
 			Assert.True(oIn.ReadLine(ref sLine));
 			Assert.Equal("in memory",sLine);
+
+			// '@' names a resource embedded in the library
+			FileIO oRes=new FileIO();
+			oRes.OpenFileForReading("@hkomdict.txt");
+			Assert.True(oRes.ReadLine(ref sLine));
+			Assert.Equal("[OpenTag]",sLine);
+			oRes.CloseFile();
 
 			MemoryStream oMS=new MemoryStream();
 			BinaryWriter oBW=new BinaryWriter(oMS);

@@ -856,9 +856,8 @@ namespace Torrimex
 		/// </summary>
 		public bool Write(string p_sLine)
 		{
-			// Uses the character count as the byte count. This matches only for single-byte code
-			// pages; with multibyte characters the output is cut short.
-			Write(Encoding.Default.GetBytes(p_sLine),0,p_sLine.Length);
+			byte[] bLine=Encoding.Default.GetBytes(p_sLine);
+			Write(bLine,0,bLine.Length);
 			return true;
 		}
 

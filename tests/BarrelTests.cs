@@ -1,0 +1,230 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Text;
+using Torrimex;
+using Xunit;
+
+namespace Tests
+{
+	public class BarrelTests
+	{
+		static string[] asPages=new string[]
+		{
+			"<!DOCTYPE html>\n<html><head><title>Grüße aus Köln – 日本</title>\n<meta name=\"description\" content=\"a page\">"+
+			"<script type=\"text/javascript\">if (a < b && c > d) { x = \"<p>\"; }</script></head>\n"+
+			"<body class=\"main\"><!-- a comment <b> --><p align=\"center\">Shared footer text here</p><a href=\"/x?a=1&amp;b=2\" target=\"_blank\">link</a><br>\n"+
+			"<img src=\"pic.png\" alt=\"Ünïcode\" width=\"10\"><input type=\"checkbox\" checked></body></html>",
+
+			"<HTML><BODY BGCOLOR=white><P Class='x'>Shared footer text here</P><div title='say \"hi\"'>Ünïcode again</div>"+
+			"<style>p { color: red }</style><br/>text < more</BODY></HTML>",
+		};
+
+		static byte[] bImage=MakeImage();
+
+		static byte[] MakeImage()
+		{
+			byte[] b=new byte[300];
+			for (int i=0;i<b.Length;i++)
+				b[i]=(byte)(i*7);
+			b[10]=13;
+			b[11]=10;
+			return b;
+		}
+
+		/// <summary>
+		/// Writes a text barrel of the HTML pages and one image
+		/// </summary>
+		public static string WriteTextBarrel(string sDir)
+		{
+			string sFile=Path.Combine(sDir,"barrel.txt");
+			URLDataBarrel oOut=new URLDataBarrel();
+			oOut.OpenNewFileForWriting(sFile);
+			for (int i=0;i<asPages.Length;i++)
+				Append(oOut,"http://example.com/page"+i,"text/html; charset=utf-8",Encoding.UTF8.GetBytes(asPages[i]));
+			Append(oOut,"http://example.com/pic.png","image/png",bImage);
+			oOut.CloseFile();
+			return sFile;
+		}
+
+		static void Append(URLDataBarrel oOut,string sURL,string sType,byte[] bData)
+		{
+			ArrayList oHeaders=new ArrayList();
+			oHeaders.Add("Content-Type: "+sType);
+			oHeaders.Add("WebCrawler_ResultCode: 0");
+			oHeaders.Add("WebCrawler_ActualLength: "+bData.Length);
+			oOut.AppendData(sURL,oHeaders,bData,bData.Length);
+		}
+
+		/// <summary>
+		/// Chunks of a page as the parser sees them, one a line
+		/// </summary>
+		static string Chunks(byte[] bHTML)
+		{
+			HTMLparser oParser=new HTMLparser();
+			oParser.Init(bHTML);
+			StringBuilder oSB=new StringBuilder();
+			bool bScript=false;
+			HTMLchunk oChunk;
+			while ((oChunk=oParser.ParseNext(bScript))!=null)
+			{
+				oChunk.Finalise();
+				oSB.Append(oChunk.oType+" "+oChunk.sTag);
+				for (int i=0;i<oChunk.iParams;i++)
+					oSB.Append(" "+oChunk.sParams[i]+"="+oChunk.sValues[i]);
+				if (oChunk.oType==HTMLchunkType.Text || oChunk.oType==HTMLchunkType.Comment)
+					oSB.Append(" "+oChunk.oHTML);
+				oSB.Append("\n");
+				if (oChunk.sTag=="script" || oChunk.sTag=="style")
+					bScript=oChunk.oType==HTMLchunkType.OpenTag;
+			}
+			return oSB.ToString();
+		}
+
+		/// <summary>
+		/// Decompresses an HKom file and checks that its items are the text barrel's
+		/// </summary>
+		static void AssertDecompressesToSameItems(string sHKomFile)
+		{
+			string sDecompressed=sHKomFile+".txt";
+			new HKom().DeCompressFile(sHKomFile,sDecompressed);
+
+			URLDataBarrel oIn=new URLDataBarrel(sDecompressed);
+			for (int i=0;i<asPages.Length;i++)
+			{
+				URLDataItem oItem=oIn.LoadNext();
+				Assert.Equal("http://example.com/page"+i,oItem.sOriginalURL);
+				Assert.Equal("text/html",oItem.sContentType);
+				Assert.Equal(new object[]{"WebCrawler_OriginalURL","Content-Type","WebCrawler_ResultCode","WebCrawler_ActualLength"},oItem.oAllKeys.ToArray());
+				Assert.Equal(oItem.bData.Length,oItem.iOriginalLength);
+				Assert.Equal(Chunks(Encoding.UTF8.GetBytes(asPages[i])),Chunks(oItem.bData));
+			}
+			// the first page is written as the rebuilt HTML writes it
+			oIn.CloseFile();
+			oIn=new URLDataBarrel(sDecompressed);
+			Assert.Equal(asPages[0],Encoding.UTF8.GetString(oIn.LoadNext().bData));
+			oIn.LoadNext();
+
+			URLDataItem oImage=oIn.LoadNext();
+			Assert.Equal("image/png",oImage.sContentType);
+			Assert.Equal(bImage,oImage.bData);
+			Assert.Null(oIn.LoadNext());
+			oIn.CloseFile();
+		}
+
+		[Fact]
+		public void HKom_CompressAndDecompressBarrel()
+		{
+			string sDir=TestFiles.NewDir();
+			string sText=WriteTextBarrel(sDir);
+			string sPacked=Path.Combine(sDir,"barrel.hk");
+
+			HKom oHKom=new HKom();
+			oHKom.bConsole=false;
+			Assert.True(oHKom.CompressFile(sText,sPacked,Path.Combine(sDir,"final.hk")));
+			Assert.True(HKom.IsHKomFile(sPacked));
+			Assert.False(HKom.IsHKomFile(sText));
+
+			AssertDecompressesToSameItems(sPacked);
+		}
+
+		[Fact]
+		public void HKom_GlobalisesSharedChunks()
+		{
+			string sDir=TestFiles.NewDir();
+			string sText=WriteTextBarrel(sDir);
+
+			HKom oSeed=new HKom();
+			oSeed.PrepareGlobalDict("");
+			int iSeedLiterals=oSeed.oDict.GetNumberOfLiterals();
+
+			// globalised while compressing
+			HKom oHKom=new HKom();
+			oHKom.bConsole=false;
+			oHKom.bGlobalise=true;
+			string sFinal=Path.Combine(sDir,"final.hk.gz");
+			Assert.True(oHKom.CompressFile(sText,Path.Combine(sDir,"tmp.hk"),sFinal));
+			Assert.False(File.Exists(Path.Combine(sDir,"tmp.hk")));
+			Assert.True(oHKom.oDict.GetNumberOfLiterals()>iSeedLiterals);
+			Assert.True(HKom.IsHKomFile(sFinal));
+
+			AssertDecompressesToSameItems(sFinal);
+
+			// globalised from a compressed file
+			string sPacked=Path.Combine(sDir,"plain.hk");
+			HKom oPlain=new HKom();
+			oPlain.bConsole=false;
+			oPlain.CompressFile(sText,sPacked,sFinal);
+
+			HKom oPre=new HKom();
+			oPre.bConsole=false;
+			oPre.bGlobalise=true;
+			string sFinal2=Path.Combine(sDir,"final2.hk");
+			Assert.True(oPre.GlobalisePreProcessedFile(sPacked,sFinal2));
+			Assert.True(oPre.oDict.GetNumberOfLiterals()>iSeedLiterals);
+
+			AssertDecompressesToSameItems(sFinal2);
+		}
+
+		[Fact]
+		public void Barrel_InHKomMode()
+		{
+			string sDir=TestFiles.NewDir();
+			File.WriteAllText(Path.Combine(sDir,"bucket1.txt"),"http://example.com/\n");
+			URLbucket oBucket=new URLbucket(Path.Combine(sDir,"bucket1.txt"));
+
+			HKom oHKom=new HKom();
+			oHKom.bConsole=false;
+			oHKom.PrepareGlobalDict("");
+			URLDataBarrel oBarrel=new URLDataBarrel(oBucket,sDir,sDir,".hk",oHKom,true);
+			Assert.True(oBarrel.bHKomFile);
+			for (int i=0;i<asPages.Length;i++)
+				Append(oBarrel,"http://example.com/page"+i,"text/html; charset=utf-8",Encoding.UTF8.GetBytes(asPages[i]));
+			Append(oBarrel,"http://example.com/pic.png","image/png",bImage);
+			oBarrel.CloseFile();
+			oBucket.Close();
+
+			string sBarrel=Path.Combine(sDir,"bucket1.hk");
+			Assert.True(HKom.IsHKomFile(sBarrel));
+			AssertDecompressesToSameItems(sBarrel);
+		}
+
+		[Fact]
+		public void Barrel_TextRecords()
+		{
+			string sDir=TestFiles.NewDir();
+			string sFile=WriteTextBarrel(sDir);
+
+			URLDataBarrel oOut=new URLDataBarrel();
+			oOut.OpenFileForWriting(sFile);
+			SmartHash oHeaders=new SmartHash();
+			oHeaders.SetKey("WebCrawler_OriginalURL","http://example.org/");
+			oHeaders.SetKey("Content-Length","5");
+			oOut.WriteDataItem(oHeaders,Encoding.ASCII.GetBytes("hello"));
+
+			ParsedDataItem oParsed=new ParsedDataItem();
+			oParsed.oHeaders.SetKey("WebCrawler_OriginalURL","http://example.org/parsed");
+			oParsed.oHeaders.SetKey("Content-Length",Encoding.UTF8.GetByteCount("Grüße").ToString());
+			oParsed.oText.Append("Grüße");
+			oOut.SaveParsedItem(oParsed);
+			oOut.CloseFile();
+
+			URLDataBarrel oIn=new URLDataBarrel(sFile);
+			for (int i=0;i<asPages.Length;i++)
+				Assert.Equal(Encoding.UTF8.GetBytes(asPages[i]),oIn.LoadNext().bData);
+			Assert.Equal(bImage,oIn.LoadNext().bData);
+			URLDataItem oItem=oIn.LoadNext();
+			Assert.Equal("http://example.org/",oItem.sURL);
+			Assert.Equal("hello",Encoding.ASCII.GetString(oItem.bData));
+			oItem=oIn.LoadNext();
+			Assert.Equal("Grüße",Encoding.UTF8.GetString(oItem.bData));
+			Assert.Null(oIn.LoadNext());
+			oIn.CloseFile();
+
+			Hashtable oURLs=URLDataBarrel.GetURLs(sFile);
+			Assert.Equal(5,oURLs.Count);
+			Assert.True(oURLs.Contains("http://example.org/parsed"));
+			Assert.Empty(URLDataBarrel.GetURLs(Path.Combine(sDir,"missing.txt")));
+		}
+	}
+}
