@@ -105,8 +105,8 @@ namespace Torrimex
                                 if (oDisallowedPaths.Count<=0)
                                     bRelevantMatch=true;
                             } else {
-                                // stop parsing here as non-matching agent
-                                if (bRelevantMatch && !bDisAllowEver) break;
+                                // stop parsing here as non-matching agent (the loop is the last thing done)
+                                if (bRelevantMatch && !bDisAllowEver) return;
 
                                 if (sHeaderValue.ToLower().Trim().IndexOf(sUserAgent)!=-1) 
                                 {
