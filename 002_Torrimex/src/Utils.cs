@@ -517,7 +517,7 @@ namespace Torrimex
 		/// <returns></returns>
 		public static string EncryptData (string sPassword, byte[] bData)
 		{
-			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' '));
+			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' ').Substring (0, 24));
 
 			using (TripleDESCryptoServiceProvider provider = new TripleDESCryptoServiceProvider())
 			{
@@ -546,7 +546,7 @@ namespace Torrimex
 		/// <returns>Memory stream with encrypted data</returns>
 		public static MemoryStream EncryptData (string sPassword, MemoryStream oData)
 		{
-			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' '));
+			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' ').Substring (0, 24));
 			byte[] bData = oData.GetBuffer();
 			using (TripleDESCryptoServiceProvider oProvider = new TripleDESCryptoServiceProvider())
 			{
@@ -584,7 +584,7 @@ namespace Torrimex
 		/// <returns>Decrypted data</returns>
 		public static string DecryptData (string sPassword, string sData)
 		{
-			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' '));
+			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' ').Substring (0, 24));
 			byte[] bIV = GetIVector (sPassword);
 			byte[] bData = Hex2Bin (sData);
 
@@ -608,7 +608,7 @@ namespace Torrimex
 		/// <returns>Memory stream containing decrypted data</returns>
 		public static MemoryStream DecryptData (string sPassword, MemoryStream oData)
 		{
-			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' '));
+			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' ').Substring (0, 24));
 			byte[] bIV = GetIVector (sPassword);
 			byte[] bData = oData.GetBuffer();
 

@@ -227,8 +227,8 @@ namespace Torrimex
                         }
                     }
 
-                    if (p1 > 0)
-                        bPostData = true;
+                    // a POST is only full once its whole body is here
+                    bPostData = true;
                 }
                 
                 // let's see if we've got all we need (in case of GET we are done, in case of post we should have all bytes)
