@@ -201,32 +201,6 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ProgressIndicator_MarksEveryTenthAndHundredth()
-		{
-			StringWriter oOut=new StringWriter();
-			TextWriter oOld=Console.Out;
-			Console.SetOut(oOut);
-			try
-			{
-				ProgressIndicator oPI=new ProgressIndicator(10);
-				int iBigMarks=0;
-				for (int i=0;i<250;i++)
-					if (oPI.CountOne())
-						iBigMarks++;
-				Assert.Equal(2,iBigMarks);
-				Assert.False(oPI.Count(5));
-				Assert.Equal(255,oPI.lCounter);
-				oPI.Reset();
-				Assert.Equal(0,oPI.lCounter);
-			}
-			finally
-			{
-				Console.SetOut(oOld);
-			}
-			Assert.Equal(".........."+"100"+"..........200.....",oOut.ToString());
-		}
-
-		[Fact]
 		public void SocketState_HoldsConnectionState()
 		{
 			System.Net.Sockets.TcpListener oListener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback,0);

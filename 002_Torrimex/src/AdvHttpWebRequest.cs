@@ -121,11 +121,11 @@ namespace Torrimex
     /// <summary>
     /// State of the HTTP request
     /// </summary>
-    public AdvHttpState      oState=AdvHttpState.Idle;
+    public Torrimex.AdvHttpState      oState=Torrimex.AdvHttpState.Idle;
     /// <summary>
     /// Contains any error that occured
     /// </summary>
-    public AdvHttpError      oError=AdvHttpError.None;
+    public Torrimex.AdvHttpError      oError=Torrimex.AdvHttpError.None;
     /// <summary>
     /// If error occured will have store last error message
     /// </summary>
@@ -518,7 +518,7 @@ namespace Torrimex
     /// <returns></returns>
     public bool IsInProgress()
     {
-      return oState!=AdvHttpState.Aborted && oState!=AdvHttpState.Done;
+      return oState!=Torrimex.AdvHttpState.Aborted && oState!=Torrimex.AdvHttpState.Done;
     }
     
     private bool IsKeepAlive() { return bKeepAlive; }
@@ -535,18 +535,18 @@ namespace Torrimex
         oReq=(AdvHttpWebRequest)oAR.AsyncState;
         oReq.oLastReceive=DateTime.Now;
         oReq.oConn.EndConnect(oAR);
-        oReq.oState=AdvHttpState.Connected;
+        oReq.oState=Torrimex.AdvHttpState.Connected;
         oReq.sConnectedIP=oReq.sResolvedIP;
         oReq.CallClient();
         oReq.ExecNextStep();
       }
       catch(System.Net.Sockets.SocketException e)
       {
-          oReq.SetError(AdvHttpError.Connect,e);
+          oReq.SetError(Torrimex.AdvHttpError.Connect,e);
       }
       catch(Exception e)
       {
-        oReq.SetError(AdvHttpError.Connect,e);
+        oReq.SetError(Torrimex.AdvHttpError.Connect,e);
       }
       
     }
@@ -563,8 +563,8 @@ namespace Torrimex
     {
       bLocked=false;
       iPackets=0;
-      oState=AdvHttpState.Idle;
-      oError=AdvHttpError.None;
+      oState=Torrimex.AdvHttpState.Idle;
+      oError=Torrimex.AdvHttpError.None;
       sError="";
       
       iHeadersSize=0;
@@ -573,6 +573,7 @@ namespace Torrimex
       bNoContentLength=false;
       iContentLength=0;
       iDataLength=0;
+      iDataBufSize=0;
       sResponseHTTP="";
       iResponseCode=0;
       iLastReadBytes=0;
@@ -642,7 +643,7 @@ namespace Torrimex
     /// <returns></returns>
     public bool IsError()
     {
-      return oError!=AdvHttpError.None;
+      return oError!=Torrimex.AdvHttpError.None;
     }
 
     static private void KnobOffFrameWork(string sVoid)
@@ -672,44 +673,44 @@ namespace Torrimex
       while(true)
       {
         bool bLoop=false;
-        // Once an error is set the loop does nothing more and no client callback happens here.
-        if(!IsError()) // error leaves AdvHttpState.Aborted set anyway
+        // Once an error is set only the Aborted step runs, which tells the client.
+        if(!IsError() || oState==Torrimex.AdvHttpState.Aborted) // error leaves AdvHttpState.Aborted set anyway
         {
           switch(oState)
           {
             //
             // Start processing so resolve domain
             //
-            case AdvHttpState.Idle:
+            case Torrimex.AdvHttpState.Idle:
               {
                   bLoop=BeginResolve();
               } break;
             //
             // Resolved domain, now connect
             //
-            case AdvHttpState.ResolvedDomain:
+            case Torrimex.AdvHttpState.ResolvedDomain:
               {
                 bLoop=BeginConnect();
               } break;
             //
             // Connected so send request
             //
-            case AdvHttpState.Connected:
+            case Torrimex.AdvHttpState.Connected:
               {
                 BeginSendRequest();
               } break;
             //
             // Request has been sent, so receive the result
             //
-            case AdvHttpState.RequestSent:
+            case Torrimex.AdvHttpState.RequestSent:
               {
                 BeginReceive();
               } break;
             //
             // Operation Done (or aborted)
             //
-            case AdvHttpState.Done:
-            case AdvHttpState.Aborted:
+            case Torrimex.AdvHttpState.Done:
+            case Torrimex.AdvHttpState.Aborted:
           {
           CallClient();
             // The socket stays open for reuse only when keep-alive was asked for and the response
@@ -717,8 +718,8 @@ namespace Torrimex
             if(bMustClose || !bKeepAlive)
               CloseConnection();
             } break;
-            case AdvHttpState.Connecting:
-            case AdvHttpState.ReceivingResponse:
+            case Torrimex.AdvHttpState.Connecting:
+            case Torrimex.AdvHttpState.ReceivingResponse:
             {
             } break;
             default:
@@ -815,12 +816,12 @@ namespace Torrimex
         int iBytes=CreateRequest();
         // The state becomes RequestSent before the send completes; EndSend sets it again and steps
         // on.
+        oState=Torrimex.AdvHttpState.RequestSent;
         oConn.BeginSend(bRequest,0,iBytes,System.Net.Sockets.SocketFlags.None, new AsyncCallback(EndSend), this);
-        oState=AdvHttpState.RequestSent;
       }
       catch(Exception e)
       {
-        SetError(AdvHttpError.Connect,e);
+        SetError(Torrimex.AdvHttpError.Connect,e);
       }
     }
 
@@ -831,7 +832,7 @@ namespace Torrimex
     {
       try
       {
-        oState=AdvHttpState.Connecting;
+        oState=Torrimex.AdvHttpState.Connecting;
         bool bConn=false; // true if we need to close *bConn* - yh silly variable name
         if(!bKeepAlive) bConn=true;
         // A kept-alive socket is reused only when it is still connected and points to the same IP
@@ -880,7 +881,7 @@ namespace Torrimex
       }
       catch(Exception e)
       {
-        SetError(AdvHttpError.Connect,e);
+        SetError(Torrimex.AdvHttpError.Connect,e);
         return false;
       }
       
@@ -888,7 +889,7 @@ namespace Torrimex
       // Reaching this point means the existing socket is reused, so the state jumps straight to
       // Connected and the loop in ExecNextStep goes on to send the request.
       bKeepAliveUsed=true;
-      oState=AdvHttpState.Connected;
+      oState=Torrimex.AdvHttpState.Connected;
       return true;
     }
 
@@ -923,7 +924,7 @@ namespace Torrimex
             }
             catch(Exception e)
             {
-              oReq.SetError(AdvHttpError.Protocol, e);
+              oReq.SetError(Torrimex.AdvHttpError.Protocol, e);
             }
             if(!oReq.IsError() && !oReq.bAborted)
             {
@@ -951,14 +952,14 @@ namespace Torrimex
             // just means the server closed the connection, which ends a response sent without
             // Content-Length.
             if(oReq.iPackets==0)
-              oReq.SetError(AdvHttpError.Receiving,new Exception("Zero response from remote server"));
+              oReq.SetError(Torrimex.AdvHttpError.Receiving,new Exception("Zero response from remote server"));
             bDone=true;
           }
         } else bDone=true;
         }
         catch(Exception e)
         {
-          oReq.SetError(AdvHttpError.Receiving,e);
+          oReq.SetError(Torrimex.AdvHttpError.Receiving,e);
           bDone=true;
         }
         finally
@@ -968,9 +969,9 @@ namespace Torrimex
 
         // An aborted request already ran ExecNextStep through SetError, so it is not set to Done
         // or stepped a second time.
-        if(bDone && oReq!=null && oReq.oState!=AdvHttpState.Aborted)
+        if(bDone && oReq!=null && oReq.oState!=Torrimex.AdvHttpState.Aborted)
         {
-          oReq.oState=AdvHttpState.Done;
+          oReq.oState=Torrimex.AdvHttpState.Done;
           oReq.ExecNextStep();
         }
     }
@@ -993,7 +994,7 @@ namespace Torrimex
           {
             if(iHeadersSize>=bHeadersBuf.Length)
             {
-              SetError(AdvHttpError.Protocol, new Exception("Headers size exceeds maximum permitted - "+bHeadersBuf.Length.ToString()+" First few bytes are here: "+Encoding.Default.GetString(bHeadersBuf,0,100)));
+              SetError(Torrimex.AdvHttpError.Protocol, new Exception("Headers size exceeds maximum permitted - "+bHeadersBuf.Length.ToString()+" First few bytes are here: "+Encoding.Default.GetString(bHeadersBuf,0,100)));
               return;
             }
 
@@ -1020,7 +1021,7 @@ namespace Torrimex
               // nothing is truncated.
               if(iDataBufSize>=bDataBuf.Length)
               {
-                SetError(AdvHttpError.Protocol, new Exception("Data size exceeds maximum permitted - "+bDataBuf.Length.ToString()));
+                SetError(Torrimex.AdvHttpError.Protocol, new Exception("Data size exceeds maximum permitted - "+bDataBuf.Length.ToString()));
                 return;
               }
               bDataBuf[iDataBufSize++]=bMainBuf[i];
@@ -1089,7 +1090,7 @@ namespace Torrimex
                   {
                     if(iDataBufSize>=bDataBuf.Length)
                     {
-                      SetError(AdvHttpError.Protocol, new Exception("Data size exceeds maximum permitted - "+bDataBuf.Length.ToString()));
+                      SetError(Torrimex.AdvHttpError.Protocol, new Exception("Data size exceeds maximum permitted - "+bDataBuf.Length.ToString()));
                       return;
                     }
                     bDataBuf[iDataBufSize++]=bMainBuf[i];
@@ -1107,7 +1108,7 @@ namespace Torrimex
       }
       catch(Exception e)
       {
-        SetError(AdvHttpError.Protocol,e);
+        SetError(Torrimex.AdvHttpError.Protocol,e);
       }
     }
     
@@ -1137,7 +1138,7 @@ namespace Torrimex
               iIndex=sRaw.IndexOf(" ");
               if(iIndex==-1)
               {
-                SetError(AdvHttpError.Protocol,new Exception("First line of HTTP response is not in expected format: "+sRaw));
+                SetError(Torrimex.AdvHttpError.Protocol,new Exception("First line of HTTP response is not in expected format: "+sRaw));
                 return;
               }
               sResponseHTTP=sRaw.Substring(0,iIndex).Trim();
@@ -1160,7 +1161,7 @@ namespace Torrimex
               }
               catch(Exception e)
               {
-                SetError(AdvHttpError.Protocol,new Exception("Failed to parse response code from. First line of HTTP response is not in expected format: "+sRaw+" \nActual Error: "+e.ToString()));
+                SetError(Torrimex.AdvHttpError.Protocol,new Exception("Failed to parse response code from. First line of HTTP response is not in expected format: "+sRaw+" \nActual Error: "+e.ToString()));
                 return;
               }
             }else // !bFirst
@@ -1218,11 +1219,11 @@ namespace Torrimex
     {
       try
       {
-        oState=AdvHttpState.ReceivingResponse;
+        oState=Torrimex.AdvHttpState.ReceivingResponse;
         oConn.BeginReceive(bMainBuf,0,bMainBuf.Length, System.Net.Sockets.SocketFlags.None, new AsyncCallback(EndReceive), this);
       } catch(Exception e)
       {
-        SetError(AdvHttpError.Receiving,e);
+        SetError(Torrimex.AdvHttpError.Receiving,e);
       }
     }
 
@@ -1234,24 +1235,24 @@ namespace Torrimex
       {
         oReq=(AdvHttpWebRequest)oAR.AsyncState;
         oReq.oLastReceive=DateTime.Now;
-        oReq.oState=AdvHttpState.RequestSent;
+        oReq.oState=Torrimex.AdvHttpState.RequestSent;
         oReq.iBytesSent+=oReq.oConn.EndSend(oAR);
         bOk=true;
       }
       catch(System.Net.Sockets.SocketException e)
       {
-        oReq.SetError(AdvHttpError.Connect,e);
+        oReq.SetError(Torrimex.AdvHttpError.Connect,e);
       }
       catch(System.ObjectDisposedException e)
       {
-        oReq.SetError(AdvHttpError.Connect,e);
+        oReq.SetError(Torrimex.AdvHttpError.Connect,e);
       }
       catch(Exception e)
       {
-        oReq.SetError(AdvHttpError.Connect,e);
+        oReq.SetError(Torrimex.AdvHttpError.Connect,e);
       }
       if(oReq!=null)
-        if(!bOk) oReq.oState=AdvHttpState.Aborted;
+        if(!bOk) oReq.oState=Torrimex.AdvHttpState.Aborted;
         else
         {
           oReq.CallClient();
@@ -1267,7 +1268,7 @@ namespace Torrimex
     {
       try
       {
-        oState=AdvHttpState.ResolvingDomain;
+        oState=Torrimex.AdvHttpState.ResolvingDomain;
         if(sResolvedIP=="")
         {
 
@@ -1288,13 +1289,12 @@ namespace Torrimex
       }
       catch(Exception e)
       {
-        SetError(AdvHttpError.DNS,e);
+        SetError(Torrimex.AdvHttpError.DNS,e);
       }
       
-      oState=AdvHttpState.ResolvedDomain;
-      // The next step is queued on a pool thread as well as returned as true, so with a known IP
-      // the caller's loop and the queued step can both act on ResolvedDomain.
-      ExecCallBack(new AsyncCallback(ExecNextStep), this);
+      oState=Torrimex.AdvHttpState.ResolvedDomain;
+      // Returning true lets the caller's loop go on to connect; queuing the step as well would let
+      // two threads act on ResolvedDomain and send the request twice.
       return true;
     }
 
@@ -1310,17 +1310,17 @@ namespace Torrimex
         // Only the first address returned is used; an empty list throws, and the catch records
         // that as a DNS error.
         oReq.sResolvedIP=oAddr.AddressList[0].ToString();
-        oReq.oState=AdvHttpState.ResolvedDomain;
+        oReq.oState=Torrimex.AdvHttpState.ResolvedDomain;
         oReq.CallClient();
         oReq.ExecNextStep();
       }
       catch(Exception e)
       {
-        oReq.SetError(AdvHttpError.DNS,e);
+        oReq.SetError(Torrimex.AdvHttpError.DNS,e);
       }
     }
 
-    private void SetError(AdvHttpError p_oError, Exception oEx)
+    private void SetError(Torrimex.AdvHttpError p_oError, Exception oEx)
     {
       oError=p_oError;
       sError=oEx.Message;
@@ -1368,7 +1368,7 @@ namespace Torrimex
     {
       bAborted=true;
         bMustClose=true;
-      oState=AdvHttpState.Aborted;
+      oState=Torrimex.AdvHttpState.Aborted;
     }
 
     /// <summary>
@@ -1377,7 +1377,7 @@ namespace Torrimex
     public void Abort()
     {
       bAborted=true;
-      oState=AdvHttpState.Aborted;
+      oState=Torrimex.AdvHttpState.Aborted;
       CloseConnection();
     }
     /// <summary>
