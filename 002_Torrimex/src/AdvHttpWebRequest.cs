@@ -624,18 +624,6 @@ namespace Torrimex
     }
 
     /// <summary>
-    /// also does a non-block window - works for async callbacks as well
-    /// </summary>
-    /// <param name="p_oCallBack"></param>
-    /// <param name="p_oStateObj"></param>
-    private void ExecCallBack(AsyncCallback p_oCallBack, object p_oStateObj)
-    {
-      AdvHttpWebRequestDelegate Caller=new AdvHttpWebRequestDelegate(AdvHttpWebRequest.KnobOffFrameWork);
-      Caller.BeginInvoke("",p_oCallBack,p_oStateObj);
-
-    }
-
-    /// <summary>
     /// Returns true if request completed with error
     /// (call after callback will have assigned error
     /// type to oError and description to sError
