@@ -108,6 +108,21 @@ namespace Tests
 			Assert.True(oAny.CheckURL("http://example.com/"));
 			Assert.Equal(7,oAny.GetDelay());
 
+			// our own section wins over '*' in either order, and stops the parsing after its rules
+			string sAnyThenOurs="User-agent: *\nDisallow: /private/\nCrawl-delay: 4\n\nUser-agent: OurBot\nDisallow: /cart\nCrawl-delay: 2\n";
+			string sOursThenAny="User-agent: OurBot\nDisallow: /cart\nCrawl-delay: 2\n\nUser-agent: *\nDisallow: /private/\nCrawl-delay: 4\n";
+			foreach (string sData in new string[]{sAnyThenOurs,sOursThenAny})
+			{
+				RobotsTXT oOwn=new RobotsTXT("ourbot","example.com",DateTime.Now,sData);
+				Assert.False(oOwn.CheckURL("http://example.com/cart"));
+				Assert.True(oOwn.CheckURL("http://example.com/private/a.html"));
+				Assert.Equal(2,oOwn.GetDelay());
+			}
+
+			// agent lines grouped before their rules all take them
+			RobotsTXT oGrouped=new RobotsTXT("ourbot","example.com",DateTime.Now,"User-agent: OurBot\nUser-agent: OtherBot\nDisallow: /cart\n");
+			Assert.False(oGrouped.CheckURL("http://example.com/cart"));
+
 			// huge delays block the site and are capped
 			RobotsTXT oSlow=new RobotsTXT("somebot","example.com",DateTime.Now,"User-agent: *\nCrawl-delay: 500\n");
 			Assert.False(oSlow.CheckURL("http://example.com/"));

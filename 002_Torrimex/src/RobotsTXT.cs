@@ -71,6 +71,7 @@ namespace Torrimex
 
             bool bRelevantMatch=false;
             bool bDisAllowEver=false;
+            bool bOwnMatch=false;
 
             foreach(string sLine in sData.Split((char) '\n',(char) '\r'))
             {
@@ -98,26 +99,27 @@ namespace Torrimex
                     {
                         //When we find our header, check to see if it is us.
                         case "user-agent":
-                            if (bDisAllowEver) bDisAllowEver=false;
+                            // stop parsing here as our own section's rules have been read (the loop is the last thing done)
+                            if (bOwnMatch && bDisAllowEver) return;
 
                             if (sHeaderValue=="*")
                             {
-                                if (oDisallowedPaths.Count<=0)
+                                if (!bOwnMatch)
                                     bRelevantMatch=true;
                             } else {
-                                // stop parsing here as non-matching agent (the loop is the last thing done)
-                                if (bRelevantMatch && !bDisAllowEver) return;
-
                                 if (sHeaderValue.ToLower().Trim().IndexOf(sUserAgent)!=-1) 
                                 {
                                     bRelevantMatch=true;
+                                    bOwnMatch=true;
                                     bEverythingDisallowed=false;
                                     oDisallowedPaths.RemoveRange(0,oDisallowedPaths.Count); // clear existing list
                                 } else
+                                if (bDisAllowEver) // a new section, not one more agent line of the same one
                                     bRelevantMatch=false;
 
                             }
 
+                            if (bDisAllowEver) bDisAllowEver=false;
 
 
                             break;
@@ -139,6 +141,7 @@ namespace Torrimex
 
                             // grab crawl delay
 						case "crawl-delay":
+							bDisAllowEver=true;
 							try
 							{
 							    int iTmp=Int32.Parse(sHeaderValue);
