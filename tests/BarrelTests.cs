@@ -17,7 +17,7 @@ namespace Tests
 			"<img src=\"pic.png\" alt=\"Ünïcode\" width=\"10\"><input type=\"checkbox\" checked></body></html>",
 
 			"<HTML><BODY BGCOLOR=white><P Class='x'>Shared footer text here</P><div title='say \"hi\"'>Ünïcode again</div>"+
-			"<style>p { color: red }</style><br/>text < more</BODY></HTML>",
+			"<style>p { color: red }</style><br/>text < more<span title=a'b\"c>q</span x></ span></BODY></HTML>",
 		};
 
 		static byte[] bImage=MakeImage();
@@ -126,6 +126,8 @@ namespace Tests
 			Assert.False(HKom.IsHKomFile(sText));
 
 			AssertDecompressesToSameItems(sPacked);
+			// a close tag carries its name only
+			Assert.Equal("CloseTag p\nCloseTag p\n",Chunks(Encoding.ASCII.GetBytes("</p foo></ p>")));
 		}
 
 		[Fact]
@@ -162,31 +164,74 @@ namespace Tests
 			string sFinal2=Path.Combine(sDir,"final2.hk");
 			Assert.True(oPre.GlobalisePreProcessedFile(sPacked,sFinal2));
 			Assert.True(oPre.oDict.GetNumberOfLiterals()>iSeedLiterals);
+			Assert.Equal(Encoding.UTF8.GetByteCount(string.Concat(asPages))+bImage.Length,oPre.GetOriginalSize());
 
 			AssertDecompressesToSameItems(sFinal2);
+
+			// globalised from a list of raw files
+			HKom oFiles=new HKom();
+			oFiles.bConsole=false;
+			oFiles.GlobaliseFiles(new ArrayList(new string[]{sText}));
+			Assert.False(File.Exists(Path.Combine(sDir,"barrel_parsed.hk")));
+			AssertDecompressesToSameItems(Path.Combine(sDir,"barrel_parsed.gz"));
 		}
 
 		[Fact]
 		public void Barrel_InHKomMode()
 		{
 			string sDir=TestFiles.NewDir();
+			string sDone=Path.Combine(sDir,"done");
+			Directory.CreateDirectory(sDone);
 			File.WriteAllText(Path.Combine(sDir,"bucket1.txt"),"http://example.com/\n");
 			URLbucket oBucket=new URLbucket(Path.Combine(sDir,"bucket1.txt"));
 
-			HKom oHKom=new HKom();
-			oHKom.bConsole=false;
-			oHKom.PrepareGlobalDict("");
-			URLDataBarrel oBarrel=new URLDataBarrel(oBucket,sDir,sDir,".hk",oHKom,true);
-			Assert.True(oBarrel.bHKomFile);
-			for (int i=0;i<asPages.Length;i++)
-				Append(oBarrel,"http://example.com/page"+i,"text/html; charset=utf-8",Encoding.UTF8.GetBytes(asPages[i]));
-			Append(oBarrel,"http://example.com/pic.png","image/png",bImage);
-			oBarrel.CloseFile();
+			// a second session with an engine of its own appends to the barrel, then finalises it
+			for (int iSession=0;iSession<2;iSession++)
+			{
+				HKom oHKom=new HKom();
+				oHKom.bConsole=false;
+				oHKom.PrepareGlobalDict("");
+				URLDataBarrel oBarrel=new URLDataBarrel(oBucket,sDir,sDone,".hk",oHKom,true);
+				Assert.True(oBarrel.bHKomFile);
+				Append(oBarrel,"http://example.com/page"+iSession,"text/html; charset=utf-8",Encoding.UTF8.GetBytes(asPages[iSession]));
+				if (iSession==0)
+					oBarrel.CloseFile();
+				else
+				{
+					Append(oBarrel,"http://example.com/pic.png","image/png",bImage);
+					oBarrel.FinaliseBarrel();
+				}
+			}
 			oBucket.Close();
 
-			string sBarrel=Path.Combine(sDir,"bucket1.hk");
+			Assert.False(File.Exists(Path.Combine(sDir,"bucket1.hk")));
+			string sBarrel=Path.Combine(sDone,"bucket1.txt");
 			Assert.True(HKom.IsHKomFile(sBarrel));
 			AssertDecompressesToSameItems(sBarrel);
+
+			// the items refer to the shared dictionary in the header, as HKom.CompressFile's do
+			string sPacked=Path.Combine(sDir,"packed.hk");
+			HKom oPlain=new HKom();
+			oPlain.bConsole=false;
+			oPlain.CompressFile(WriteTextBarrel(sDir),sPacked,sPacked);
+			Assert.Equal(new FileInfo(sPacked).Length,new FileInfo(sBarrel).Length);
+
+			// a document that compression makes larger is stored raw, without the literals of that attempt
+			StringBuilder oPage=new StringBuilder("<p");
+			for (int i=0;i<1000;i++)
+				oPage.Append(" k"+i+"=v"+i);
+			URLDataItem oItem=new URLDataItem();
+			oItem.AddHeader("WebCrawler_OriginalURL","http://example.com/params");
+			oItem.AddHeader("Content-Type","text/html");
+			oItem.bData=Encoding.ASCII.GetBytes(oPage.Append(">").ToString());
+			string sRaw=Path.Combine(sDir,"raw.hk");
+			URLDataBarrel oRaw=new URLDataBarrel();
+			oRaw.OpenNewFileForWriting(sRaw);
+			MemoryStream oMS=new MemoryStream();
+			Assert.False(oPlain.DecideCompression(new HKomDataItem(new HKomDict(oPlain.oDict,HKom.LOCAL_DICT_CAPACITY,false)),oRaw,
+				new DataFilter_HTML(),oItem,new BinaryReader(oMS),new BinaryWriter(oMS),oMS));
+			oRaw.CloseFile();
+			Assert.True(new FileInfo(sRaw).Length<oItem.bData.Length+200);
 		}
 
 		[Fact]
@@ -201,13 +246,19 @@ namespace Tests
 			oHeaders.SetKey("WebCrawler_OriginalURL","http://example.org/");
 			oHeaders.SetKey("Content-Length","5");
 			oOut.WriteDataItem(oHeaders,Encoding.ASCII.GetBytes("hello"));
+			// blocked by robots.txt: no body and no length header
+			SmartHash oBlocked=new SmartHash();
+			oBlocked.SetKey("WebCrawler_OriginalURL","http://example.org/private");
+			oBlocked.SetKey("WebCrawler_ResultCode","10");
+			oOut.WriteDataItem(oBlocked,new byte[0]);
 
 			ParsedDataItem oParsed=new ParsedDataItem();
 			oParsed.oHeaders.SetKey("WebCrawler_OriginalURL","http://example.org/parsed");
 			oParsed.oHeaders.SetKey("Content-Length",Encoding.UTF8.GetByteCount("Grüße").ToString());
 			oParsed.oText.Append("Grüße");
 			oOut.SaveParsedItem(oParsed);
-			oOut.CloseFile();
+			// opened by file name alone: finalising only closes it
+			oOut.FinaliseBarrel();
 
 			URLDataBarrel oIn=new URLDataBarrel(sFile);
 			for (int i=0;i<asPages.Length;i++)
@@ -217,12 +268,16 @@ namespace Tests
 			Assert.Equal("http://example.org/",oItem.sURL);
 			Assert.Equal("hello",Encoding.ASCII.GetString(oItem.bData));
 			oItem=oIn.LoadNext();
+			Assert.Equal(WebCrawlerWorkerResultCode.BlockedByRobotsTXT,oItem.oResultCode);
+			Assert.Empty(oItem.bData);
+			Assert.Equal(0,oIn.iMidParseFailures);
+			oItem=oIn.LoadNext();
 			Assert.Equal("Grüße",Encoding.UTF8.GetString(oItem.bData));
 			Assert.Null(oIn.LoadNext());
 			oIn.CloseFile();
 
 			Hashtable oURLs=URLDataBarrel.GetURLs(sFile);
-			Assert.Equal(5,oURLs.Count);
+			Assert.Equal(6,oURLs.Count);
 			Assert.True(oURLs.Contains("http://example.org/parsed"));
 			Assert.Empty(URLDataBarrel.GetURLs(Path.Combine(sDir,"missing.txt")));
 		}

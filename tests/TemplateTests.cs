@@ -15,6 +15,9 @@ namespace Tests
 				"#define title Hello World",
 				"#define flag",
 				"<h1>##title##</h1>",
+				"#define x 5",
+				"#undef x",
+				"[##x##]",
 				"#ifdef flag",
 				"flag is set",
 				"#else",
@@ -45,6 +48,7 @@ namespace Tests
 			string sPage=new JHH().Parse(Path.Combine(sDir,"page.jhh"),oReq).ToString();
 			Assert.Equal(string.Join("\r\n",new string[]{
 				"<h1>Hello World</h1>",
+				"[]",
 				"flag is set",
 				"missing is not set",
 				"user is bob",

@@ -305,8 +305,8 @@ public class HKom
   {
     // Accumulates across the pass. GlobalisePreProcessedFile zeroes it first and later writes it
     // into the header.
-    iOriginalSize += oItem.iOriginalSize;
     oItem.Load ( oBR, oDict );
+    iOriginalSize += oItem.iOriginalSize;
 
     GlobaliseDictionary ( oItem );
   }
@@ -365,6 +365,8 @@ public class HKom
     oBW.BaseStream.Position = 0;
 
     oHItem.WriteHeaders ( oItem );
+    // literals of a compression attempt that was given up are not saved with the raw bytes
+    oHItem.oLocalDict.Reset ();
 
     oHItem.oByteCodeBW.BaseStream.Position = 0;
     oHItem.oByteCodeBW.Write ( oItem.bData, 0, oItem.bData.Length );
@@ -870,8 +872,15 @@ public class HKom
     {
       try
       {
+        // outputs of earlier runs are skipped as CompressFiles does
+        if ( s.IndexOf ( "_parsed" ) != -1 )
+          continue;
         Utils.Write ( "Doing file {0}: {1} out of {2}...\n",
           Path.GetFileName ( s ), ++iPos, oFiles.Count );
+        // compressing a raw file with globalisation on globalises it
+        bGlobalise = true;
+        CompressFile ( s, Path.Combine ( Path.GetDirectoryName ( s ), Path.GetFileNameWithoutExtension ( s ) + "_parsed.hk" ),
+          Path.Combine ( Path.GetDirectoryName ( s ), Path.GetFileNameWithoutExtension ( s ) + "_parsed.gz" ) );
         Utils.WriteLine ( "" );
       }
       catch ( Exception x )

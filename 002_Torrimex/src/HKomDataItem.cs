@@ -234,7 +234,8 @@ public class HKomDataItem
             {
               oValue.Load ( oBR );
               string sValue = oLocalDict.GetLiteralForType ( oValue.bIndexType, oValue.GetIndex (), "TagParamValue" + HKomDict.TYPE_DELIM + sParam, oValue.bLocality );
-              string sQuote = sValue.IndexOf ( '"' ) == -1 ? "\"" : "'";
+              // a value that holds both quote chars can only have been read unquoted
+              string sQuote = sValue.IndexOf ( '"' ) == -1 ? "\"" : sValue.IndexOf ( '\'' ) == -1 ? "'" : "";
               oSB.Append ( "=" + sQuote + sValue + sQuote );
             }
           }

@@ -81,6 +81,7 @@ namespace Torrimex
 			HTMLchunk oChunk=new HTMLchunk();
 			oChunk.oType=(cNext=='/') ? HTMLchunkType.CloseTag : HTMLchunkType.OpenTag;
 			iPos+=(cNext=='/') ? 2 : 1;
+			SkipSpaces();
 			oChunk.sTag=ReadName().ToLower();
 
 			ArrayList oParams=new ArrayList();
@@ -122,6 +123,12 @@ namespace Torrimex
 
 			if(oChunk.oType==HTMLchunkType.OpenTag)
 				sLastOpenTag=oChunk.sTag;
+			else
+			{
+				// a close tag carries its name only
+				oParams.Clear();
+				oValues.Clear();
+			}
 
 			oChunk.iParams=oParams.Count;
 			oChunk.sParams=(string[])oParams.ToArray(typeof(string));

@@ -302,7 +302,7 @@ public class JHH
                             // undefine var
                         case "undef":
                             {
-
+                                oVars.oHash.Remove(sValue.Trim().ToLower());
                                 break;
                             }
                         default:

@@ -135,10 +135,12 @@ namespace Torrimex
                 }
                 else
                     bHKomFile=p_bCreateNewHKom;
+                // items refer to the shared dictionary that the header saves
+                oLocalDict.oBaseDict=oHKom.oDict;
             }
 
-            sFileName=Path.Combine(sDoneDir,Path.GetFileName(oBucket.sFileName));
             OpenFile(sTempFileName);
+            sFileName=Path.Combine(sDoneDir,Path.GetFileName(oBucket.sFileName));
         }
 
         /// <summary>
@@ -149,10 +151,9 @@ namespace Torrimex
         public URLDataBarrel(string sFileName,string sWorkDir,string sDoneDir,string sFileExtention)
         {
             sTempFileName=Path.Combine(sWorkDir,Path.GetFileNameWithoutExtension(sFileName)+sFileExtention);
-            // The parameter hides the field, so this assignment changes only the local value and
-            // the sFileName field is set later by OpenFileForWriting.
-            sFileName=Path.Combine(sDoneDir,Path.GetFileName(sFileName));
+            // OpenFileForWriting sets the field to the temporary name, so the final name is set after it.
             OpenFile(sTempFileName);
+            this.sFileName=Path.Combine(sDoneDir,Path.GetFileName(sFileName));
         }
 
         public URLDataBarrel(FileIO oIn)
@@ -385,7 +386,7 @@ namespace Torrimex
                         iLength=oNext.oHeaders.GetInt("Content-Length",0);
 
                         // failed - probably parsing failure - abandon item
-                        if(iLength<=0||iLength>1000000)
+                        if(iLength<0||iLength>1000000)
                         {
                             iLength=0;
                             bScanTillDelim=true;
@@ -618,6 +619,10 @@ namespace Torrimex
         /// </summary>
         public void FinaliseBarrel()
         {
+            CloseFile();
+            // a barrel opened by file name alone has no done folder
+            if(sTempFileName!="")
+                Utils.Move(sTempFileName,sFileName);
         }
     }
 }
