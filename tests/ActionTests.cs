@@ -157,6 +157,13 @@ namespace Tests
 			// a body that has not all arrived yet is not a full request
 			Assert.False(new WebRequest(null).ProcessRequest(new MemoryStream(bForm,0,bForm.Length-5)));
 			Assert.False(new WebRequest(null).ProcessRequest(new MemoryStream(bForm,0,bForm.Length-15)));
+			// every part of a POST as it arrives, with escapes cut short
+			byte[] bCut=Encoding.ASCII.GetBytes("POST /form.cgi HTTP/1.1\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: 14\r\n\r\na=1&b=caf%2521");
+			for (int i=0;i<bCut.Length;i++)
+				Assert.False(new WebRequest(null).ProcessRequest(new MemoryStream(bCut,0,i)));
+			WebRequest oWhole=new WebRequest(null);
+			Assert.True(oWhole.ProcessRequest(new MemoryStream(bCut)));
+			Assert.Equal("caf%21",oWhole.oCGI.GetString("b"));
 
 			MemoryStream oDirect=new MemoryStream();
 			BinaryWriter oBW=new BinaryWriter(oDirect);

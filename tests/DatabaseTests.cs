@@ -73,6 +73,18 @@ namespace Tests
 
 			Assert.Equal(3,oDB.ExecQueryByName("count_urls").GetInt("n"));
 			oDB.DisConnect();
+
+			// an empty result gives the header line only
+			oDB=OpenDB();
+			oDB.ExecQueryByName("get_urls").SaveQueryResult(sCSV);
+			Assert.Equal(new string[]{"url,hits"},File.ReadAllLines(sCSV));
+			oDB.DisConnect();
+
+			// an EasyDB never connected disconnects, and one whose queries file is missing is finalised, without error
+			new EasyDB(sCSV).DisConnect();
+			Assert.ThrowsAny<Exception>(() => new EasyDB(sCSV+".missing"));
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
 		}
 
 		[Fact]

@@ -17,7 +17,8 @@ namespace Tests
 		int iConnections=0;
 
 		/// <summary>
-		/// A raw HTTP server on 127.0.0.1 that answers by path and keeps connections open unless told to close
+		/// A raw HTTP server on 127.0.0.1 that answers by path and keeps connections open unless told to close;
+		/// a reply is sent in pieces, split at '|', with a short pause after each
 		/// </summary>
 		public HttpTests()
 		{
@@ -71,7 +72,11 @@ namespace Tests
 							sReply="HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nContent-Length: 5\r\n\r\n"+(asParts[0]=="HEAD" ? "" : "hello");
 							break;
 						case "/chunked":
-							sReply="HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nhello\r\n6;x=y\r\n world\r\n0\r\n\r\n";
+							sReply="HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n|5\r\nhello\r\n6;x=y\r\n world\r\n|0\r\n\r\n";
+							break;
+						case "/nothttp":
+							sReply="NOTHTTP\r\n\r\n";
+							bClose=true;
 							break;
 						case "/untilclose":
 							sReply="HTTP/1.0 200 OK\r\nContent-Type: text/html\r\n\r\n<p>till the end</p>";
@@ -81,8 +86,13 @@ namespace Tests
 							sReply="HTTP/1.1 404 Not Found\r\nContent-Length: 9\r\n\r\nnot found";
 							break;
 					}
-					byte[] bReply=Encoding.ASCII.GetBytes(sReply);
-					oStream.Write(bReply,0,bReply.Length);
+					foreach (string sPiece in sReply.Split('|'))
+					{
+						byte[] bReply=Encoding.ASCII.GetBytes(sPiece);
+						oStream.Write(bReply,0,bReply.Length);
+						if (sPiece.Length<sReply.Length)
+							Thread.Sleep(100);
+					}
 					if (bClose)
 						break;
 				}
@@ -185,6 +195,13 @@ namespace Tests
 			Assert.Equal(AdvHttpError.Connect,oReq.oError);
 			Assert.Equal(AdvHttpState.Aborted,oStates[oStates.Count-1]);
 			Assert.False(oReq.IsSoftProtocolError());
+
+			// a reply that is not HTTP ends the request once
+			oReq=new AdvHttpWebRequest("http://127.0.0.1:"+iPort+"/nothttp");
+			oStates=Fetch(oReq);
+			Thread.Sleep(300);
+			Assert.Equal(AdvHttpError.Protocol,oReq.oError);
+			Assert.Single(oStates.ToArray(),AdvHttpState.Aborted);
 		}
 
 		[Fact]

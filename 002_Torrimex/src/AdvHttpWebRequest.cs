@@ -908,7 +908,8 @@ namespace Torrimex
             try
             {
               oReq.Parse(iBytes);
-              oReq.CallClient(); // we receive data, so response callback
+              // an error in Parse has told the client already
+              if(!oReq.IsError()) oReq.CallClient(); // we receive data, so response callback
             }
             catch(Exception e)
             {
@@ -923,7 +924,7 @@ namespace Torrimex
               // A plain body is complete once the Content-Length bytes have arrived; with no
               // Content-Length the read goes on until the server sends zero bytes, and a chunked
               // body ends when the final empty trailer line is seen.
-              if( (oReq.bHeadersDone && iContentLength>=0 && iContentLength<=oReq.iDataLength && !oReq.bNoContentLength)
+              if( (oReq.bHeadersDone && iContentLength>=0 && iContentLength<=oReq.iDataLength && !oReq.bNoContentLength && (!oReq.bChunked || oReq.sMethod=="HEAD"))
                 || (oReq.bChunked && oReq.bChunksDone)
                 )
               {
@@ -1316,8 +1317,8 @@ namespace Torrimex
       // Aborting also sets bMustClose, so the socket is closed later and not reused for
       // keep-alive.
       PrepareToAbort(); // makes sure it will close connection, etc
-      // SetError has already set the state to Aborted, so this ExecNextStep stops at once because
-      // of the error check and only runs the loop exit.
+      // PrepareToAbort has set the state to Aborted, so this ExecNextStep runs only the Aborted step,
+      // which tells the client once.
       this.ExecNextStep(); // we are in sync so won't go anywhere, but will notify clients as needed
     }
     /// <summary>

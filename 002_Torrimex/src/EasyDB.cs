@@ -861,7 +861,9 @@ namespace Torrimex
 			{
 			}
 
-			oDriver.DisConnect();
+			// only a connected driver is disconnected
+			if(oDriver!=null)
+				oDriver.DisConnect();
 		}
 	}
 
@@ -965,7 +967,8 @@ namespace Torrimex
 
 				oOut.WriteLine(sCSV);
 
-				// All rows
+				// All rows (an empty result has none)
+				if(this.iCurRow>0)
 				do
 				{
 					sCSV="";

@@ -218,7 +218,9 @@ namespace Torrimex
                         switch (oHeaders["content-type"].ToString())
                         {
                             case "application/x-www-form-urlencoded":
-                                ProcessQueryString(System.Text.Encoding.Default.GetString(oBinData.GetBuffer(), 0, (int)oBinData.Length));
+                                // decoded only once the whole body is here
+                                if (p1 >= int.Parse((string)oHeaders["content-length"]))
+                                    ProcessQueryString(System.Text.Encoding.Default.GetString(oBinData.GetBuffer(), 0, (int)oBinData.Length));
                                 break;
                             case "application/octet-stream":
 
