@@ -50,6 +50,30 @@ namespace Tests
 			string sLine="";
 			Assert.True(oIn.ReadLine(ref sLine));
 			Assert.Equal("in memory",sLine);
+			// Read, with no ReadLine before it
+			oIn=new FileIO();
+			oIn.OpenFileForReading(new MemoryStream(bData),"memory.gz");
+			byte[] bRead=new byte[20];
+			Assert.Equal(11,oIn.Read(bRead,0,bRead.Length));
+			Assert.Equal("in memory\r\n",Encoding.ASCII.GetString(bRead,0,11));
+
+			// a plain file in memory, read back from a stream with no name
+			oOut=new FileIO();
+			oOut.OpenNewFileForWritingInMemory("list.txt");
+			oOut.WriteLine("a");
+			oOut.CloseFile();
+			oIn=new FileIO();
+			oIn.OpenFileForReading(new MemoryStream(oOut.GetMemory().ToArray()),null);
+			Assert.True(oIn.ReadLine(ref sLine));
+			Assert.Equal("a",sLine);
+			Assert.False(oIn.ReadLine(ref sLine));
+
+			// a line longer than the string buffer, with a multi-byte char across its edge
+			string sLong=new string('x',1023)+"é"+new string('y',2000);
+			oIn=new FileIO();
+			oIn.OpenFileForReading(new MemoryStream(Encoding.UTF8.GetBytes(sLong+"\n")),null);
+			Assert.True(oIn.ReadLine(ref sLine));
+			Assert.Equal(sLong,sLine);
 
 			// '@' names a resource embedded in the library
 			FileIO oRes=new FileIO();
@@ -106,6 +130,7 @@ namespace Tests
 			oOut.OpenFileForWriting(sFile);
 			oOut.WriteLine("alpha");
 			oOut.WriteLine("beta");
+			oOut.WriteLine("café üüü");
 			oOut.CloseFile();
 
 			HashedFile oIn=new HashedFile();
@@ -114,9 +139,9 @@ namespace Tests
 			while (oIn.ReadLine(ref sLine)) {}
 			oIn.CloseFile();
 
-			Assert.Equal(2,oIn.lLines);
-			Assert.Equal(9,oIn.lDataLength);
-			Assert.Equal(Utils.GetMD5Hash("alphabeta"),oIn.sHash);
+			Assert.Equal(3,oIn.lLines);
+			Assert.Equal(17,oIn.lDataLength);
+			Assert.Equal(Utils.GetMD5Hash("alphabetacafé üüü"),oIn.sHash);
 			Assert.Equal(oOut.sHash,oIn.sHash);
 		}
 	}

@@ -101,6 +101,13 @@ namespace Tests
 				Assert.False(File.Exists(sExtracted));
 				Assert.True(File.Exists(sArchive));
 
+				// the stream overload reads the archive that the name gives
+				oIn=new FileIO();
+				oIn.OpenFileForReading(new MemoryStream(),sArchive);
+				Assert.True(oIn.ReadLine(ref sLine));
+				Assert.Equal("first",sLine);
+				oIn.CloseFile();
+
 				Utils.STARTUP_DIRECTORY=sDir;
 				Exception oE=Assert.Throws<Exception>(() => new FileIO().OpenFileForReading(sArchive));
 				Assert.StartsWith("Can't see RAR executable in "+Path.Combine(sDir,"rar.exe"),oE.Message);

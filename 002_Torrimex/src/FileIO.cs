@@ -276,9 +276,8 @@ namespace Torrimex
 					break;
 			}
 			
-			// For RAR the reader is built on oStream, which was just set to null, while the
-			// extracted file is held in oFileStream.
-			oBR=new BinaryReader(oStream);
+			// For RAR the stream was just set to null, and the extracted file is read from oFileStream.
+			oBR=new BinaryReader(oStream!=null?oStream:oFileStream);
 			bClosed=false;
 
 			return true;
@@ -317,9 +316,8 @@ namespace Torrimex
 
 			string sFileName=Path.GetFileName(sUNC);
 
-			// Binary mode skips the line buffers. ReadLine and Read still allocate them lazily or
-			// expect bReadBuffer, so Read after a binary open needs ReadLine or AllocBuffers
-			// first.
+			// Binary mode skips the line buffers. ReadLine and Read allocate them when they are
+			// missing.
 			if (!bBinary)
 				AllocBuffers();
 
@@ -621,6 +619,10 @@ namespace Torrimex
 		///</summary>
 		public CompressionType GetFileType(string p_sFileName)
 		{
+			// a null name forces no compression
+			if (p_sFileName==null)
+				return CompressionType.Plain;
+
 			switch(Path.GetExtension(p_sFileName).ToLower())
 			{
 				case ".zip":
@@ -750,6 +752,8 @@ namespace Torrimex
 			int iPos=0;
 			string sLine="";
 			bool bEOL=false;
+			// keeps a char cut at the end of a full string buffer for the next part of the line
+			Decoder oDecoder=Encoding.Default.GetDecoder();
 
 			if (bReadBuffer==null)
 				AllocBuffers();
@@ -791,10 +795,10 @@ namespace Torrimex
 					{
 						// eek - overflow
 						if (sLine.Length>0) // line already started to read, append
-							sLine+=Encoding.Default.GetString(bStringBuffer,0,iPos);
+							sLine+=DecodeStringBuffer(oDecoder,iPos,false);
 						else
 						{
-							sLine=Encoding.Default.GetString(bStringBuffer,0,iPos);
+							sLine=DecodeStringBuffer(oDecoder,iPos,false);
 						}
 
 						// reset pointer to reset buffer
@@ -810,7 +814,7 @@ namespace Torrimex
 			// assign result
 			if (sLine.Length>0)
 				if (iPos>0)
-					p_sLine=sLine+Encoding.Default.GetString(bStringBuffer,0,iPos);
+					p_sLine=sLine+DecodeStringBuffer(oDecoder,iPos,true);
 				else p_sLine=sLine;
 			else
 				if (iPos>0)
@@ -826,6 +830,16 @@ namespace Torrimex
 			if (p_sLine.Length==0 && iReadBytes==0)
 				return false;
 			else return true;
+		}
+
+		/// <summary>
+		/// decodes iBytes of the string buffer; without bFlush a char cut at their end waits in oDecoder
+		/// </summary>
+		private string DecodeStringBuffer(Decoder oDecoder,int iBytes,bool bFlush)
+		{
+			char[] acChars=new char[oDecoder.GetCharCount(bStringBuffer,0,iBytes,bFlush)];
+			oDecoder.GetChars(bStringBuffer,0,iBytes,acChars,0,bFlush);
+			return new string(acChars);
 		}
 
 		/// <summary>
@@ -911,7 +925,8 @@ namespace Torrimex
 					break;
 
 				default:
-					oFileStream.Write(bBuffer,iOffset,iBytes);
+					// in memory mode plain data goes to oMem
+					(bInMemoryMode?oMem:(Stream)oFileStream).Write(bBuffer,iOffset,iBytes);
 					bFileStreamUsed=true;
 					break;
 			}
@@ -1032,6 +1047,9 @@ namespace Torrimex
 			int iDestOffset=iOffset;
 			int iCount=0;
 			int iToRead=0;
+
+			if (bReadBuffer==null)
+				AllocBuffers();
 
 			while (true)
 			{

@@ -124,9 +124,9 @@ namespace Torrimex
 			lLines++;
 
 			// Lines are hashed back to back with no separator, so "ab"+"c" hashes the same as
-			// "a"+"bc". Character count is used as byte count, which only holds for single-byte
-			// code pages.
-			oHASH.TransformBlock(Encoding.Default.GetBytes(sLine),0,sLine.Length,Encoding.Default.GetBytes(sLine),0);
+			// "a"+"bc". All the line's bytes are hashed.
+			byte[] bLine=Encoding.Default.GetBytes(sLine);
+			oHASH.TransformBlock(bLine,0,bLine.Length,bLine,0);
 
 			return true;
 		}
@@ -140,7 +140,8 @@ namespace Torrimex
 		{
 			oFileHandle.Write(sLine);
 			lDataLength+=sLine.Length;
-			oHASH.TransformBlock(Encoding.Default.GetBytes(sLine),0,sLine.Length,Encoding.Default.GetBytes(sLine),0);
+			byte[] bLine=Encoding.Default.GetBytes(sLine);
+			oHASH.TransformBlock(bLine,0,bLine.Length,bLine,0);
 		}
 
 		/// <summary>
