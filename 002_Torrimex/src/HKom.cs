@@ -866,29 +866,9 @@ public class HKom
   /// <param name="oFiles"></param>
   public void GlobaliseFiles ( ArrayList oFiles )
   {
-    int iPos = 0;
-
-    foreach (string s in oFiles)
-    {
-      try
-      {
-        // outputs of earlier runs are skipped as CompressFiles does
-        if ( s.IndexOf ( "_parsed" ) != -1 )
-          continue;
-        Utils.Write ( "Doing file {0}: {1} out of {2}...\n",
-          Path.GetFileName ( s ), ++iPos, oFiles.Count );
-        // compressing a raw file with globalisation on globalises it
-        bGlobalise = true;
-        CompressFile ( s, Path.Combine ( Path.GetDirectoryName ( s ), Path.GetFileNameWithoutExtension ( s ) + "_parsed.hk" ),
-          Path.Combine ( Path.GetDirectoryName ( s ), Path.GetFileNameWithoutExtension ( s ) + "_parsed.gz" ) );
-        Utils.WriteLine ( "" );
-      }
-      catch ( Exception x )
-      {
-        Utils.WriteLine ( "Exception in file " + Path.GetFileName ( s ) + ": " + x.ToString () );
-        Utils.ReadLine ( "" );
-      }
-    }
+    // compressing a raw file with globalisation on globalises it
+    bGlobalise = true;
+    CompressFiles ( oFiles );
   }
 
   /// <summary>
