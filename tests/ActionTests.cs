@@ -120,6 +120,29 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// Answers direct requests on one connection as the super node does, each after 1.5 s when late
+		/// </summary>
+		static void ServeDirect(Socket oSocket,bool bLate)
+		{
+			try
+			{
+				byte[] bHeader=new byte[5];
+				while (oSocket.Receive(bHeader,5,SocketFlags.None)==5)
+				{
+					byte[] bData=new byte[BitConverter.ToInt32(bHeader,1)];
+					for (int iRead=0;iRead<bData.Length;)
+						iRead+=oSocket.Receive(bData,iRead,bData.Length-iRead,SocketFlags.None);
+					if (bLate)
+						Thread.Sleep(1500);
+					byte[] bReply=SuperNode.SuperNode.Answer(new MemoryStream(bData)).ToArray();
+					oSocket.Send(BitConverter.GetBytes(bReply.Length));
+					oSocket.Send(bReply);
+				}
+			}
+			catch {}
+		}
+
 		[Fact]
 		public void ActionManager_NodeNotAnswering()
 		{
@@ -132,6 +155,37 @@ namespace Tests
 
 			oRes=oAM.SendAction(oAM.CreateAction(ActionType.UploadDataBarrel));
 			Assert.Equal(ActionResponseCode.ConnectivityProblem,oRes.iResponseCode);
+
+			// a node that answers the first upload late, on the same connection, after the timeout
+			TcpListener oListener=new TcpListener(IPAddress.Loopback,0);
+			oListener.Start();
+			ThreadPool.QueueUserWorkItem(delegate
+			{
+				try
+				{
+					for (int iConn=0;;iConn++)
+					{
+						Socket oSocket=oListener.AcceptSocket();
+						bool bLate=iConn==0;
+						ThreadPool.QueueUserWorkItem(delegate { ServeDirect(oSocket,bLate); });
+					}
+				}
+				catch {}
+			});
+
+			oAM=NewManager("http://127.0.0.1:"+((IPEndPoint)oListener.LocalEndpoint).Port);
+			oAM.iTimeOut=1;
+			ActionRequest oFirst=oAM.CreateAction(ActionType.UploadDataBarrel);
+			oFirst.AddData("FileName","first.hk");
+			Assert.Equal(ActionResponseCode.InternalError,oAM.SendAction(oFirst).iResponseCode);
+			Thread.Sleep(1000);
+			ActionRequest oSecond=oAM.CreateAction(ActionType.UploadDataBarrel);
+			oSecond.AddData("FileName","second.hk");
+			oRes=oAM.SendAction(oSecond);
+			Assert.Equal(ActionResponseCode.AllDone,oRes.iResponseCode);
+			Assert.Equal("second.hk",oRes.GetData("FileName"));
+			oAM.Close();
+			oListener.Stop();
 		}
 
 		[Fact]
@@ -164,6 +218,15 @@ namespace Tests
 			WebRequest oWhole=new WebRequest(null);
 			Assert.True(oWhole.ProcessRequest(new MemoryStream(bCut)));
 			Assert.Equal("caf%21",oWhole.oCGI.GetString("b"));
+			// the same request parsed again as more of it arrives
+			WebRequest oGrowing=new WebRequest(null);
+			Assert.False(oGrowing.ProcessRequest(new MemoryStream(bForm,0,bForm.Length-5)));
+			Assert.True(oGrowing.ProcessRequest(new MemoryStream(bForm)));
+			Assert.Equal(15,oGrowing.oBinData.Length);
+			Assert.Equal("Jo",oGrowing.oCGI.GetString("name"));
+			// a POST with no content-length has no body
+			WebRequest oNoLength=new WebRequest(null);
+			Assert.True(oNoLength.ProcessRequest(new MemoryStream(Encoding.ASCII.GetBytes("POST /form.cgi HTTP/1.1\r\nContent-Type: application/x-www-form-urlencoded\r\n\r\n"))));
 
 			MemoryStream oDirect=new MemoryStream();
 			BinaryWriter oBW=new BinaryWriter(oDirect);

@@ -162,6 +162,12 @@ namespace Tests
 			oPre.bConsole=false;
 			oPre.bGlobalise=true;
 			string sFinal2=Path.Combine(sDir,"final2.hk");
+			// too many errors in a file abort that file only
+			oPre.MAX_CONSEQ_ERRORS=0;
+			byte[] bCut=File.ReadAllBytes(sPacked);
+			Array.Resize(ref bCut,bCut.Length-10);
+			File.WriteAllBytes(Path.Combine(sDir,"cut.hk"),bCut);
+			Assert.False(oPre.GlobalisePreProcessedFile(Path.Combine(sDir,"cut.hk"),Path.Combine(sDir,"cut_final.hk")));
 			Assert.True(oPre.GlobalisePreProcessedFile(sPacked,sFinal2));
 			Assert.True(oPre.oDict.GetNumberOfLiterals()>iSeedLiterals);
 			Assert.Equal(Encoding.UTF8.GetByteCount(string.Concat(asPages))+bImage.Length,oPre.GetOriginalSize());
@@ -174,6 +180,49 @@ namespace Tests
 			oFiles.GlobaliseFiles(new ArrayList(new string[]{sText}));
 			Assert.False(File.Exists(Path.Combine(sDir,"barrel_parsed.hk")));
 			AssertDecompressesToSameItems(Path.Combine(sDir,"barrel_parsed.gz"));
+		}
+
+		[Fact]
+		public void HKomDict_SavedLoadedAndReset()
+		{
+			// typed literals holding '-' under types holding '-' load back
+			string sSeed=Path.Combine(TestFiles.NewDir(),"seed.txt");
+			File.WriteAllText(sSeed,"[TagParam-meta]\nhttp-equiv\n[TagParamValue-http-equiv]\ncontent-type\n");
+			HKomDict oDict=new HKomDict(100,true);
+			oDict.LoadFromFile(sSeed);
+			MemoryStream oMS=new MemoryStream();
+			oDict.SaveDict(new BinaryWriter(oMS));
+			HKomDict oBack=new HKomDict(100,true);
+			oBack.LoadDict(new BinaryReader(new MemoryStream(oMS.ToArray())));
+			bool bLocal=false;
+			Assert.Equal(oBack.GetLiteralIndex("http-equiv",ref bLocal),oBack.GetLiteralIndexForType(0,"TagParam-meta"));
+			Assert.Equal(oBack.GetLiteralIndex("content-type",ref bLocal),oBack.GetLiteralIndexForType(0,"TagParamValue-http-equiv"));
+
+			// a reset large dictionary holds no earlier literal
+			HKomDict oLarge=new HKomDict(1000,true);
+			oLarge.AddLiteral("a");
+			oLarge.AddLiteral("b");
+			oLarge.Reset();
+			Assert.Equal(0,oLarge.AddLiteral("b"));
+			Assert.Equal(-1,oLarge.GetLiteralIndex("a",ref bLocal));
+
+			// a loaded dictionary with shared literals takes new ones and is saved again
+			HKomDict oBase=new HKomDict(100,false);
+			oBase.AddLiteral("shared");
+			oMS=new MemoryStream();
+			BinaryWriter oBW=new BinaryWriter(oMS);
+			oBW.Write(1);
+			oBW.Write("shared");
+			oBW.Write(0);
+			HKomDict oLocal=new HKomDict(oBase,100,false);
+			oLocal.LoadDict(new BinaryReader(new MemoryStream(oMS.ToArray())));
+			oLocal.AddLiteral("new");
+			oMS=new MemoryStream();
+			oLocal.SaveDict(new BinaryWriter(oMS));
+			BinaryReader oBR=new BinaryReader(new MemoryStream(oMS.ToArray()));
+			Assert.Equal(2,oBR.ReadInt32());
+			Assert.Equal("",oBR.ReadString());
+			Assert.Equal("new",oBR.ReadString());
 		}
 
 		[Fact]

@@ -74,6 +74,11 @@ namespace Tests
 			Assert.True(oBucket.IsAllDone());
 			Assert.Null(oBucket.GetNextAvailable(oNone,oNone));
 
+			// a line with the secure scheme, in capitals, keeps it
+			URLbucketItem oSecure=new URLbucketItem("HTTPS://secure.example.com:8443/x",new Hashtable(),7,false,false);
+			Assert.Equal("HTTPS://secure.example.com:8443/x",oSecure.sURL);
+			Assert.Equal("secure.example.com:8443",oSecure.sDomainName);
+
 			URLBucketInfo oInfo=oBucket.GetInfo();
 			Assert.Equal(7,oInfo.iBucketID);
 			Assert.Equal(5,oInfo.iTotalLines);
@@ -175,6 +180,7 @@ namespace Tests
 			Assert.Equal(oLoad.Count-1,oStats.GetSeries("1 Sec","net","rows",null,1).Count);
 
 			Assert.Single(oStats.GetSeries("Day","cpu","load",null,0));
+			Assert.Single(oStats.GetSeries("5 Mins","cpu","load",null,0));
 			Assert.Throws<Exception>(() => oStats.GetSeries("1 Sec","disk","load",null,0));
 		}
 
@@ -195,6 +201,10 @@ namespace Tests
 			Assert.Equal(4096,iSum);
 			Assert.InRange(iMilliSecs,1000,3000);
 			Assert.Equal(4096*8/1024*1000/iMilliSecs,Utils.GetRate(oMS,10));
+			// nothing in the window
+			oMS.GetRecentSum(0,out iMilliSecs,out iSum);
+			Assert.Equal(0,iSum);
+			Assert.Equal(1000,iMilliSecs);
 		}
 
 		[Fact]

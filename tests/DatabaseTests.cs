@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Torrimex;
 using Xunit;
 
@@ -34,12 +35,14 @@ namespace Tests
 		/// <summary>
 		/// A new SQLite database with the test queries, connected
 		/// </summary>
-		public static EasyDB OpenDB()
+		public static EasyDB OpenDB(bool bRequiresLock=false)
 		{
 			string sDir=TestFiles.NewDir();
 			File.WriteAllText(Path.Combine(sDir,"queries.ini"),QUERIES);
 			EasyDB oDB=new EasyDB(Path.Combine(sDir,"queries.ini"));
-			oDB.Connect(new SqliteDriver(Path.Combine(sDir,"crawl.db")));
+			SqliteDriver oDriver=new SqliteDriver(Path.Combine(sDir,"crawl.db"));
+			oDriver.bRequiresLock=bRequiresLock;
+			oDB.Connect(oDriver);
 			oDB.ExecQueryByName("create_tables");
 			return oDB;
 		}
@@ -78,6 +81,10 @@ namespace Tests
 			oDB=OpenDB();
 			oDB.ExecQueryByName("get_urls").SaveQueryResult(sCSV);
 			Assert.Equal(new string[]{"url,hits"},File.ReadAllLines(sCSV));
+			// a value holding the delimiter or a quote is quoted
+			oDB.ExecQueryByName("add_url","a,\"b\"",1);
+			oDB.ExecQueryByName("get_urls").SaveQueryResult(sCSV);
+			Assert.Equal(new string[]{"url,hits","\"a,\"\"b\"\"\",1"},File.ReadAllLines(sCSV));
 			oDB.DisConnect();
 
 			// an EasyDB never connected disconnects, and one whose queries file is missing is finalised, without error
@@ -90,7 +97,7 @@ namespace Tests
 		[Fact]
 		public void EasyDB_Transactions()
 		{
-			EasyDB oDB=OpenDB();
+			EasyDB oDB=OpenDB(true);
 
 			string sTran=oDB.BeginTransaction();
 			Assert.NotEqual("",sTran);
@@ -102,6 +109,19 @@ namespace Tests
 			oDB.ExecQueryByNameAndTran("add_url",sTran,"kept",1);
 			oDB.CommitTransaction(sTran,"test");
 			Assert.Equal(1,oDB.ExecQueryByName("count_urls").GetInt("n"));
+
+			// a query of another thread waits until the transaction ends
+			sTran=oDB.BeginTransaction();
+			Thread oOther=new Thread(delegate() { oDB.ExecQueryByName("add_url","other thread",1); });
+			oOther.Start();
+			Thread.Sleep(300);
+			oDB.RollbackTransaction(sTran);
+			Assert.True(oOther.Join(10000));
+			Assert.Equal(2,oDB.ExecQueryByName("count_urls").GetInt("n"));
+
+			// cleaning the database leaves no transaction behind
+			oDB.CleanDatabase();
+			Assert.Equal(2,oDB.ExecQueryByName("count_urls").GetInt("n"));
 			oDB.DisConnect();
 		}
 

@@ -34,6 +34,28 @@ namespace Tests
 			Assert.Equal("second 2",sLine);
 			Assert.False(oIn.ReadLine(ref sLine));
 			oIn.CloseFile();
+
+			// another file opened on the same object from a stream is read from its own start
+			oIn=new FileIO();
+			oIn.OpenFileForReading(sFile);
+			oIn.ReadLine(ref sLine);
+			oIn.OpenFileForReading(new MemoryStream(Encoding.ASCII.GetBytes("other\n")),null);
+			Assert.True(oIn.ReadLine(ref sLine));
+			Assert.Equal("other",sLine);
+
+			// a compressed file opened again for writing holds the new data only, as a new file would
+			if (sName!="data.txt")
+			{
+				string sNew=Path.Combine(TestFiles.NewDir(),sName);
+				foreach (string sTo in new string[]{sFile,sNew})
+				{
+					oOut=new FileIO();
+					oOut.OpenFileForWriting(sTo);
+					oOut.WriteLine("x");
+					oOut.CloseFile();
+				}
+				Assert.Equal(new FileInfo(sNew).Length,new FileInfo(sFile).Length);
+			}
 		}
 
 		[Fact]

@@ -20,7 +20,12 @@ namespace Tests
 		public override string GetName() { return "SQLite"; }
 		public override string GetDataBaseName() { return Path.GetFileNameWithoutExtension(sFileName); }
 		public override bool IsSupportsTrans() { return true; }
-		public override bool IsRequiresLock() { return false; }
+		/// <summary>
+		/// True to have EasyDB run one query at a time
+		/// </summary>
+		public bool bRequiresLock=false;
+
+		public override bool IsRequiresLock() { return bRequiresLock; }
 		public override string GetBeginTran() { return "begin transaction"; }
 		public override string GetCommitTran() { return "commit transaction"; }
 		public override string GetRollBackTran() { return "rollback transaction"; }

@@ -9,6 +9,7 @@ namespace Tests
 	public class UtilsTests
 	{
 		[Theory]
+		[InlineData("secret")]
 		[InlineData("ninechars")]
 		[InlineData("twenty-four-characters!!")]
 		public void TripleDES_RoundTrip(string sPassword)
@@ -28,6 +29,9 @@ namespace Tests
 		{
 			Assert.Equal("a+b%2fc%3d1",Utils.UrlEncode("a b/c=1"));
 			Assert.Equal("a b/c=1",Utils.UrlDecode("a+b%2fc%3d1"));
+			// a char above 255 is escaped byte by byte, and its bytes are decoded together
+			Assert.Equal("%ce%a9",Utils.UrlEncode("\u03a9"));
+			Assert.Equal("\u03a9 caf\u00e9",Utils.UrlDecode(Utils.UrlEncode("\u03a9 caf\u00e9")));
 			Assert.Equal("0AFF10",Utils.Bin2Hex(new byte[]{10,255,16}));
 			Assert.Equal(new byte[]{10,255,16},Utils.Hex2Bin("0AFF10"));
 			Assert.Equal("AB",Utils.Hex2Str("4142"));
@@ -43,6 +47,8 @@ namespace Tests
 			Assert.Equal(2,oINI.Count);
 			Assert.Equal("select 1\nfrom t\n",oINI["first"]);
 			Assert.Equal("x\n",oINI["second"]);
+			// the file is closed once loaded
+			using (new FileStream(sFile,FileMode.Open,FileAccess.ReadWrite,FileShare.None)) {}
 
 			Hashtable oArgs=Utils.ParseCommandLine(new string[]{"-Port=80","--verbose","/quiet","plain"});
 			Assert.Equal("80",oArgs["port"]);
@@ -67,6 +73,9 @@ namespace Tests
 			Assert.False(Utils.IsIP("example.com"));
 			Assert.True(Utils.IsPrivateIP("192.168.1.20"));
 			Assert.False(Utils.IsPrivateIP("203.0.113.20"));
+			Assert.True(Utils.IsPrivateIP("127.0.0.1"));
+			Assert.True(Utils.IsPrivateIP("172.20.1.2"));
+			Assert.False(Utils.IsPrivateIP("192.0.2.1"));
 			Assert.Equal("203.0.113",Utils.GetSubNet("203.0.113.20"));
 		}
 

@@ -725,6 +725,7 @@ namespace Torrimex
 				if ( oSocket != null )
 				{
 					if ( oSocket.Connected ) oSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+					oSocket.Close();
 					oSocket=null;
 				}
 			}
@@ -835,6 +836,8 @@ namespace Torrimex
 			}
 			catch(Exception e)
 			{
+				// a reply that comes after the timeout must not be read as the next one's
+				DisConnect();
 				oActionResponse.iResponseCode=ActionResponseCode.InternalError;
 				oActionResponse.sErrMsg=e.ToString();
 				Utils.WriteLine("Could not execute action "+oAR.iAction.ToString()+" - "+e.ToString());
@@ -993,9 +996,9 @@ namespace Torrimex
 		{
 			try
 			{
-				if ( oSocket!=null && oSocket.Connected )
+				if ( oSocket!=null )
 				{
-					oSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+					if ( oSocket.Connected ) oSocket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
 					oSocket.Close();
 					oSocket=null;
 				}
@@ -1029,7 +1032,12 @@ namespace Torrimex
 		
 		public ActionResponse SendAction(ActionRequest oAR,bool bDirectUpload)
 		{
-			if ( IsDirectConnect(oAR,bDirectUpload) )
+			// the in-use check and taking the socket are one step, so two threads never share it
+			bool bDirect=false;
+			lock(this)
+				if ( IsDirectConnect(oAR,bDirectUpload) )
+					bDirect=bDirectInUse=true;
+			if ( bDirect )
 				return SendActionViaDirectConnect(oAR);
 			
 			return SendActionViaHTTP(oAR);

@@ -937,11 +937,13 @@ namespace Torrimex
           }
           else // iBytes==0
           {
-            // Zero bytes is an error only when nothing at all has been received; after any data it
-            // just means the server closed the connection, which ends a response sent without
-            // Content-Length.
+            // Zero bytes is an error when nothing at all has been received, or when the body is
+            // shorter than its Content-Length; otherwise it just means the server closed the
+            // connection, which ends a response sent without Content-Length.
             if(oReq.iPackets==0)
               oReq.SetError(Torrimex.AdvHttpError.Receiving,new Exception("Zero response from remote server"));
+            else if(!oReq.bNoContentLength && !oReq.bChunked && oReq.sMethod!="HEAD" && oReq.iDataLength<oReq.iContentLength)
+              oReq.SetError(Torrimex.AdvHttpError.Receiving,new Exception("Connection closed before the whole body was received"));
             bDone=true;
           }
         } else bDone=true;
@@ -1112,9 +1114,8 @@ namespace Torrimex
       {
         if(bHeadersBuf[i]==10)
         {
-          // The length i-iLast-1 drops the byte before each LF on the assumption it is CR, so a
-          // header block using bare LF loses the last character of every line.
-          sRaw=Utils.FastString(bHeadersBuf,iLast,i-iLast-1); // assuming 10 is always preceeded by 13
+          // The CR before the LF is dropped; a header block using bare LF keeps the whole line.
+          sRaw=Utils.FastString(bHeadersBuf,iLast,i-iLast-((i>iLast && bHeadersBuf[i-1]==13)?1:0));
           iLast=i+1;
           if(sRaw!="") // empty string means we are near end and this is actually 13,10
           {
@@ -1341,13 +1342,16 @@ namespace Torrimex
       {
         if(IsConnected()==true)
           oConn.Shutdown(System.Net.Sockets.SocketShutdown.Both);
-
+      }
+      catch(Exception e) { Utils.WriteLine("Could not close connection due to: "+e.ToString()); }
+      finally
+      {
+        // a Shutdown that throws, as after a reset by the peer, still lets the socket close
         if(oConn!=null) oConn.Close();
 
 
         oConn=null;
       }
-      catch(Exception e) { Utils.WriteLine("Could not close connection due to: "+e.ToString()); }
     }
 
     /// <summary>

@@ -248,8 +248,8 @@ namespace Torrimex
             SetData(iValue);
         }
 
-        // create parameter byte using input file
-        public HKomParamByte(BinaryReader oBR)
+        // create parameter byte using input file (the sections are laid out first)
+        public HKomParamByte(BinaryReader oBR) : this((UInt16)0)
         {
             Load(oBR);
         }
@@ -483,8 +483,8 @@ namespace Torrimex
             SetData(iValue);
         }
 
-        // create parameter byte using input file
-        public HKomParamValueByte(BinaryReader oBR)
+        // create parameter byte using input file (the sections are laid out first)
+        public HKomParamValueByte(BinaryReader oBR) : this((UInt16)0)
         {
             Load(oBR);
         }
@@ -726,8 +726,8 @@ namespace Torrimex
             SetData(iValue);
         }
 
-        // create parameter byte using input file
-        public HKomMainByte(BinaryReader oBR)
+        // create parameter byte using input file (the sections are laid out first)
+        public HKomMainByte(BinaryReader oBR) : this((UInt16)0)
         {
             Load(oBR);
         }

@@ -290,7 +290,8 @@ namespace Torrimex
 		/// </summary>
 		public void CleanDatabase()
 		{
-			ExecQuery("internal_vacuum","vacuum",null);
+			// no transaction id, so no transaction is begun
+			ExecQuery("internal_vacuum","vacuum","",null);
 		}
 
 		/// <summary>
@@ -299,7 +300,7 @@ namespace Torrimex
 		/// <param name="oConflict"></param>
 		public void SetOnConflictLogic(OnQueryConflict oConflict)
 		{
-			ExecQuery("internal_onconflict_logic","on conflict "+oConflict.ToString(),null,null);
+			ExecQuery("internal_onconflict_logic","on conflict "+oConflict.ToString(),"",null);
 		}
 
 		public void SetDefaultOnConflictLogic()
@@ -321,6 +322,8 @@ namespace Torrimex
 			// Wait for unlock
 			while(this.bQueueLock==true) {System.Threading.Thread.Sleep(5);}
 
+			// the flag is tested and set by one thread at a time
+			lock(oQueryQueue)
 			try
 			{
 				// Lock it
@@ -345,6 +348,8 @@ namespace Torrimex
 			// Wait for unlock
 			while(this.bQueueLock==true) {System.Threading.Thread.Sleep(5);}
 
+			// the flag is tested and set by one thread at a time
+			lock(oQueryQueue)
 			try
 			{
 				// Lock it
@@ -431,6 +436,28 @@ namespace Torrimex
 		}
 
 		/// <summary>
+		/// Takes the database for a query when IsAvailable allows it (and, when sQueueName is given,
+		/// the query is first in the queue), in one step, so that two threads never both take it
+		/// </summary>
+		/// <param name="sTranID"></param>
+		/// <param name="sQueueName"></param>
+		/// <returns>true if taken</returns>
+		private bool TakeIfAvailable(string sTranID,string sQueueName)
+		{
+			lock(this)
+			{
+				if(IsAvailable(sTranID)==false || (sQueueName!=null && oQueryQueue.IndexOf(sQueueName)!=0))
+				{
+					return(false);
+				}
+
+				this.bAvailable=false;
+
+				return(true);
+			}
+		}
+
+		/// <summary>
 		/// Executes query
 		/// 
 		/// It can throw an exception if there was problem executing query
@@ -442,7 +469,7 @@ namespace Torrimex
 		{
 			long lOuterMark=oPerfMon.GetMark();
 
-			if(IsAvailable(sTranID)==false)
+			if(TakeIfAvailable(sTranID,null)==false)
 			{
 				// This is database lock, will wait for a random time and retry
 				int iBusy=0;
@@ -460,7 +487,8 @@ namespace Torrimex
 				{
 					iBusy+=Utils.FractionalDelay(MAX_BUSY_SLEEP,BUSY_SLEEP_FRAGMENT,ref this.bAvailable);
 
-					if(this.bAvailable==true && oQueryQueue.IndexOf(sQueueName)==0)
+					// the transaction rule holds here too, so a query from outside waits for its end
+					if(TakeIfAvailable(sTranID,sQueueName))
 					{
 						RemoveFromQueryQueue(sQueueName);
 
@@ -653,7 +681,7 @@ namespace Torrimex
 							Match oMatch = (Match)oMatches_.Current;
 							if (oMatch.Success==true) 
 							{
-								if(asParams.Length==0)
+								if(asParams==null || asParams.Length==0)
 								{
 									throw new Exception("This query requires parameters but none were provided!");
 								}
@@ -967,8 +995,10 @@ namespace Torrimex
 
 				oOut.WriteLine(sCSV);
 
-				// All rows (an empty result has none)
-				if(this.iCurRow>0)
+				// All rows (an empty result has none), from the first one even if some were read already
+				this.oData.Position=0;
+				this.iCurRow=0;
+				if(this.NextRow())
 				do
 				{
 					sCSV="";
@@ -981,7 +1011,14 @@ namespace Torrimex
 							sCSV+=cDelim;
 						}
 
-						sCSV+=GetString(sColName).Trim(); // Fix for SQLLite on mono - it returns CR in CR-LF
+						string sValue=GetString(sColName).Trim(); // Fix for SQLLite on mono - it returns CR in CR-LF
+						// a value holding the delimiter, a quote or a line break is quoted, its quotes doubled
+						if(sValue.IndexOfAny(new char[]{cDelim,'"','\r','\n'})!=-1)
+						{
+							sValue="\""+sValue.Replace("\"","\"\"")+"\"";
+						}
+
+						sCSV+=sValue;
 
 						i2++;
 					}

@@ -154,10 +154,12 @@ namespace Torrimex
 			// This blocks until the tool exits. The exit code is only meaningful after the wait.
 			oProcess.WaitForExit();
 
-			if (oProcess.ExitCode!=0)
-				throw new Exception("Exit code of RAR process was not good: "+oProcess.ExitCode.ToString());
-
+			// the process is closed before a bad exit code is thrown
+			int iExitCode=oProcess.ExitCode;
 			oProcess.Close();
+
+			if (iExitCode!=0)
+				throw new Exception("Exit code of RAR process was not good: "+iExitCode.ToString());
 
 			// Exactly one extracted file is accepted; zero or several throw, so archives holding
 			// more than one entry cannot be opened.
@@ -238,6 +240,10 @@ namespace Torrimex
 		/// </summary>
 		public bool OpenFileForReading(Stream oStream,string p_sFileName)
 		{
+			// a file opened earlier is closed, and its buffered bytes dropped, as IntOpenFileForReading does
+			CleanUp();
+			AllocBuffers();
+
 			bDeleteOnClose=false;
 			bClosed=false;
 			// A null or extension-less name gives Plain, so the stream is read as-is with no
@@ -537,7 +543,9 @@ namespace Torrimex
 					oFileStream=new FileStream(sUNC,FileMode.Create,FileAccess.Write,FileShare.Read,BUFFER_SIZE);
 					bNewFile=true;
 				}
-				else oFileStream=new FileStream(sUNC,FileMode.Open,FileAccess.Write,FileShare.Read,BUFFER_SIZE);
+				// an existing plain file is appended to; a compressed one is written anew, as compressed
+				// data written over longer old data would leave the old tail behind
+				else oFileStream=new FileStream(sUNC,oFileType==CompressionType.Plain?FileMode.Open:FileMode.Truncate,FileAccess.Write,FileShare.Read,BUFFER_SIZE);
 			}
 			else
 			{
@@ -680,6 +688,8 @@ namespace Torrimex
 									break;
 
 								case CompressionType.BZIP2:
+									// closing ends the compressed data but leaves oMem open for GetMemory
+									((ICSharpCode.SharpZipLib.BZip2.BZip2OutputStream)oStream).IsStreamOwner=false;
 									((ICSharpCode.SharpZipLib.BZip2.BZip2OutputStream)oStream).Close();
 									break;
 

@@ -38,8 +38,8 @@ public class HKom
   long lGlobalMatchedBytes = 0;
   public bool bGlobalise = false;
   /// <summary>
-  /// Set by the progress callback or by too many consecutive errors. Every processing loop checks
-  /// it before the next item.
+  /// Set by the progress callback or by too many consecutive errors, which abort only the file
+  /// they happen in. Every processing loop checks it before the next item.
   /// </summary>
   public bool bAbort = false;
   ProgressCallBack oCallBack = null;
@@ -540,6 +540,7 @@ public class HKom
     HKomDataItem oItem = new HKomDataItem ( oSharedDictCompressed );
 
     int iLastError = 0;
+    bool bErrorAbort = false;
     DateTime oLastPause = DateTime.Now;
     int iCallback = 0;
     iOriginalSize = 0;
@@ -590,7 +591,7 @@ public class HKom
         if ( iLastError > MAX_CONSEQ_ERRORS )
         {
           Utils.WriteLine ( "Too many consequitive errors during globalisation process!" );
-          bAbort = true;
+          bAbort = bErrorAbort = true;
           break;
         }
 
@@ -614,7 +615,11 @@ public class HKom
     }
 
     oIn.CloseFile();
-    return !bAbort;
+    bool bDone = !bAbort;
+    // too many errors abort this file only, so the next file starts afresh
+    if ( bErrorAbort )
+      bAbort = false;
+    return bDone;
   }
 
   /// <summary>
@@ -691,7 +696,7 @@ public class HKom
         }
 
         if ( iCallback > 0 && iCallback % 100 == 0 )
-          CallBack ( 1, (int)oIn.oFile.oBR.BaseStream.Length, (int)oIn.oFile.oBR.BaseStream.Position );
+          CallBack ( 0, (int)oIn.oFile.oBR.BaseStream.Length, (int)oIn.oFile.oBR.BaseStream.Position );
 
         if ( WORK_SLICE > 0 && DateTime.Compare ( DateTime.Now, oLastPause.AddMilliseconds ( WORK_SLICE ) ) > 0 )
         {

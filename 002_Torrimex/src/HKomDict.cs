@@ -192,9 +192,9 @@ namespace Torrimex
         /// </summary>
         public void Reset()
         {
-            // Only counters and indexes are cleared here. Setting lLiteralsLength to 0 makes later
-            // literals overwrite the stream from its start. The cache arrays and type tables are
-            // left as they are.
+            // Counters, indexes, the inverse cache and the type tables are cleared here. Setting
+            // lLiteralsLength to 0 makes later literals overwrite the stream from its start. The
+            // cache arrays are overwritten as literals are added again.
             iLiterals=0;
             iGlobalised=0;
             lLiteralsLength=0;
@@ -203,6 +203,16 @@ namespace Torrimex
 
             if(oLitNatIdx!=null)
                 oLitNatIdx.Clear();
+
+            if(oLitInvCache!=null)
+                oLitInvCache.Clear();
+
+            if(oTypesIdx!=null)
+            {
+                oTypesIdx.Clear();
+                oTypesInvIdx.Clear();
+                oTypesCounter.Clear();
+            }
 
             ResetStats();
         }
@@ -230,8 +240,8 @@ namespace Torrimex
             oLitDataOff=new int[iCapacity];
 
             // if capacity is lower than 1000 use native hashing - should be faster
-            // otherwise use TinyHashtable
-            if(iCapacity<1000)
+            // otherwise use TinyHashtable, unless native hashing was forced
+            if(iCapacity<1000 || bUseNativeHashIndex)
             {
                 bUseNativeHashIndex=true;
             }
@@ -277,7 +287,7 @@ namespace Torrimex
         /// For entry iIdx, -1 means the literal is stored locally; any other value is its index in
         /// the base dictionary.
         /// </summary>
-        public bool IsGlobalised(int iIdx) {return (iaGlobalisedLocal==null)?false:(iaGlobalisedLocal[iIdx]!=-1);}
+        public bool IsGlobalised(int iIdx) {return (iaGlobalisedLocal==null || iIdx>=iaGlobalisedLocal.Length)?false:(iaGlobalisedLocal[iIdx]!=-1);}
         public int GetGlobalIndex(int iIdx) {return iaGlobalisedLocal[iIdx];}
         
         public void PrintDictStats()
@@ -364,7 +374,7 @@ namespace Torrimex
         /// </summary>
         public HKomDict(int iCapacity,bool p_bTypeTable,bool bForceNativeHash)
         {
-            bUseNativeHashIndex=true;
+            bUseNativeHashIndex=bForceNativeHash;
             bTypeTable=p_bTypeTable;
             Init(iCapacity);
         }
@@ -496,9 +506,8 @@ namespace Torrimex
                 throw new Exception("Incorrect number of dictionary entries: "+iLits);
 
             bool bLocal=false;
-            // The mapping array is only reallocated when it is too small, so a larger array from
-            // an earlier load is reused.
-            if(iaGlobalisedLocal==null || iaGlobalisedLocal.Length<iLits)
+            // The mapping array holds exactly the loaded literals; those added later are local.
+            if(iaGlobalisedLocal==null || iaGlobalisedLocal.Length!=iLits)
                 iaGlobalisedLocal=new int[iLits];
 
             string sLit="";
@@ -554,10 +563,14 @@ namespace Torrimex
                     sType=oBR.ReadString();                    
                     iNum=oBR.ReadInt32();
 
-                    // Keys have the form "Type-Value" and are split at the last '-'. The Type part
-                    // may itself contain '-', as in "TagParam-td", while the Value part is taken
-                    // to have none.
-                    iAdded=sType.LastIndexOf(TYPE_DELIM);
+                    // Keys have the form "Type-Value". Both parts may contain '-', as in
+                    // "TagParam-meta-http-equiv", so the split is the first '-' whose right part is
+                    // a loaded literal, or the last '-' when none is.
+                    iAdded=sType.IndexOf(TYPE_DELIM);
+                    while(iAdded!=-1 && GetLiteralIndex(sType.Substring(iAdded+1),ref bLocal)==-1)
+                        iAdded=sType.IndexOf(TYPE_DELIM,iAdded+1);
+                    if(iAdded==-1)
+                        iAdded=sType.LastIndexOf(TYPE_DELIM);
                     if(iAdded!=-1)
                     {
                         string sTag=sType.Substring(0,iAdded);
@@ -631,7 +644,7 @@ namespace Torrimex
 
             
                 int iIdx=GetTypeIndex(sTypeName);
-                if(iIdx==-1)
+                if(iIdx<0)
                     throw new Exception("TypesIgn cache not set as type "+sTypeName+" not found!");
 
                 bool bLocal=false;                
@@ -1025,8 +1038,8 @@ namespace Torrimex
 
         private string MakeLiteralTypeID(string sLiteral,string sTypeID)
         {
-            // The resulting key is "Type-Literal", so LoadDict and OptimiseTypes split on the last
-            // '-'.
+            // The resulting key is "Type-Literal"; LoadDict splits it where the Literal part is a
+            // loaded literal.
             return sTypeID+TYPE_DELIM+sLiteral;
         }
 
@@ -1555,7 +1568,10 @@ namespace Torrimex
             }
             else
                 if(lLiteralsLength>0)
+                {
                     oBW.Write(oLitData.GetBuffer(),0,(int)lLiteralsLength);
+                    iBytes+=(int)lLiteralsLength;
+                }
 
             if(bTypeTable)
             {

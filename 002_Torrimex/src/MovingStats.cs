@@ -121,7 +121,9 @@ namespace Torrimex
                     }
 
                     // Ticks to milliseconds: 10,000 ticks per ms, so 25,000,000 ticks give 2500.
-                    iMilliSecs = (int)((lEnd - lStart) / 10000);
+                    // With nothing summed the span stays 1000.
+                    if (p < iPos)
+                        iMilliSecs = (int)((lEnd - lStart) / 10000);
 
                 }
             }

@@ -133,8 +133,15 @@ namespace Torrimex
 					
 							// Shutdown runs before Close so both directions end first; if the
 							// socket still reports Connected afterwards, the last Win32 error is
-							// logged.
-							oWorkSocket.Shutdown(SocketShutdown.Both);
+							// logged. A Shutdown that throws, as after a reset by the peer, still
+							// lets the socket close below.
+							try
+							{
+								oWorkSocket.Shutdown(SocketShutdown.Both);
+							}
+							catch(SocketException)
+							{
+							}
 							if(oWorkSocket.Connected)
 								Utils.WriteLine("Winsock error: "+Convert.ToString(Marshal.GetLastWin32Error()));
 						}

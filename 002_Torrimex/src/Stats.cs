@@ -201,7 +201,7 @@ namespace Torrimex
                             oDateLast = (DateTime)oPeriodLastUpdate[sPeriod];
 
                         // secs are already set - get 100 nanosecs into seconds
-                        long lSecsDiff = (oDateNow.Ticks - oDateLast.Ticks - iIntervalSecs*10000000) / 10000000;
+                        long lSecsDiff = (oDateNow.Ticks - oDateLast.Ticks - iIntervalSecs*10000000L) / 10000000;
 
                         // do update if this is right moment re period for this one item
                         // or if the period is the same as timer callback then just set everything
@@ -209,7 +209,9 @@ namespace Torrimex
 
                         if (lSecsDiff >= 0  || iIntervalSecs==TIMER_CALLBACK_PERIOD/1000 || oSeries[i].Count==0)
                         {
-                            bool bDataShrink=UpdateSeries(i, oValues, oDateNow);
+                            // values and date stamp go in together, never while a caller reads
+                            bool bDataShrink;
+                            lock (this) bDataShrink=UpdateSeries(i, oValues, oDateNow);
                             oPeriodLastUpdate[sPeriod] = oDateNow;
 
                             if (oIncrementalUpdate != null && sIncPeriod == sPeriod)
@@ -422,7 +424,9 @@ namespace Torrimex
         /// <returns></returns>
         public ArrayList GetSeries(string sPeriod, string sGroup, string sVar, ArrayList oDate,int iStartFrom)
         {
-            // iStartFrom counts chunks (ticks), not list entries.
+            // iStartFrom counts chunks (ticks), not list entries. The timer does not change the
+            // series while they are read.
+            lock (this)
             return GetSeries(GetPeriodIndex(sPeriod), GetVarPos(sGroup,sVar), IsDiffModeOn(sGroup), oDate, iStartFrom);
         }
 
@@ -657,6 +661,7 @@ namespace Torrimex
                 if (oTimer != null)
                 {
                     oTimer.Change(-1, -1);
+                    oTimer.Dispose();
                     oTimer = null;
                 }    
             }

@@ -208,7 +208,9 @@ namespace Torrimex
             // exception.
             try
             {
-                if (sLine.Length<7 || sLine[0]!='h' || sLine[4]!=':' || sLine[6]!='/')
+                // a URL keeps its http or https scheme, in any case; a line without one gets http
+                string sScheme=sLine.Length<8 ? sLine.ToLower() : sLine.Substring(0,8).ToLower();
+                if (!sScheme.StartsWith("http://") && sScheme!="https://")
                     _sURL="http://"+sLine;
                 else
                     _sURL=sLine;
@@ -219,7 +221,8 @@ namespace Torrimex
 
                 string sPort="";
                 int iColon=0;
-                int j=7;
+                int iHost=_sURL.IndexOf("://")+3;
+                int j=iHost;
                 for (;j<_sURL.Length;j++)
                 {
                     char c=_sURL[j];
@@ -233,7 +236,7 @@ namespace Torrimex
                     }
                 }
 
-                _sDomainName=_sURL.Substring(7, iColon==0 ? j-7 : iColon-7);
+                _sDomainName=_sURL.Substring(iHost, iColon==0 ? j-iHost : iColon-iHost);
                 if (iColon>0)
                 {
                     sPort=_sURL.Substring(iColon+1, j-iColon-1);

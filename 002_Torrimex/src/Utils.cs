@@ -517,7 +517,7 @@ namespace Torrimex
 		/// <returns></returns>
 		public static string EncryptData (string sPassword, byte[] bData)
 		{
-			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' ').Substring (0, 24));
+			byte[] bKey = GetKey (sPassword);
 
 			using (TripleDESCryptoServiceProvider provider = new TripleDESCryptoServiceProvider())
 			{
@@ -546,7 +546,7 @@ namespace Torrimex
 		/// <returns>Memory stream with encrypted data</returns>
 		public static MemoryStream EncryptData (string sPassword, MemoryStream oData)
 		{
-			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' ').Substring (0, 24));
+			byte[] bKey = GetKey (sPassword);
 			byte[] bData = oData.GetBuffer();
 			using (TripleDESCryptoServiceProvider oProvider = new TripleDESCryptoServiceProvider())
 			{
@@ -559,6 +559,22 @@ namespace Torrimex
 
 				return oDTS;
 			}
+		}
+
+		/// <summary>
+		/// Returns the 24 byte key for the password, padded in front with spaces; a password of eight
+		/// chars or fewer leaves two key parts alike, which TripleDES refuses as weak, so such a key is
+		/// derived from the password instead
+		/// </summary>
+		/// <param name="sPassword"></param>
+		/// <returns></returns>
+		private static byte[] GetKey (string sPassword)
+		{
+			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' ').Substring (0, 24));
+			if (TripleDES.IsWeakKey (bKey))
+				bKey = new Rfc2898DeriveBytes (sPassword, GetIVector (sPassword)).GetBytes (24);
+
+			return bKey;
 		}
 
 		/// <summary>
@@ -584,7 +600,7 @@ namespace Torrimex
 		/// <returns>Decrypted data</returns>
 		public static string DecryptData (string sPassword, string sData)
 		{
-			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' ').Substring (0, 24));
+			byte[] bKey = GetKey (sPassword);
 			byte[] bIV = GetIVector (sPassword);
 			byte[] bData = Hex2Bin (sData);
 
@@ -608,7 +624,7 @@ namespace Torrimex
 		/// <returns>Memory stream containing decrypted data</returns>
 		public static MemoryStream DecryptData (string sPassword, MemoryStream oData)
 		{
-			byte[] bKey = Encoding.Default.GetBytes (sPassword.PadLeft (24, ' ').Substring (0, 24));
+			byte[] bKey = GetKey (sPassword);
 			byte[] bIV = GetIVector (sPassword);
 			byte[] bData = oData.GetBuffer();
 
@@ -819,7 +835,9 @@ namespace Torrimex
 				else if(iCharAsInt==' ') 
 					stringwriter.Write("+");
 				else 
-					stringwriter.Write("%{0:x2}", iCharAsInt);
+					// each byte of the char is escaped, so a char above 255 takes several escapes
+					foreach (byte bByte in Encoding.Default.GetBytes (((char)iCharAsInt).ToString()))
+						stringwriter.Write("%{0:x2}", bByte);
 			}
 
 			stringreader = null;
@@ -844,9 +862,21 @@ namespace Torrimex
 				switch(sChar) 
 				{
 					case("%") : 
-						sHex=source.Substring(iI+1,2);
-						sResult+=Hex2Str (sHex);
-						iI+=2;
+						// a run of escapes is decoded as one, so the bytes of a char stay together; a '%'
+						// without two chars after it is kept as it is
+						sHex="";
+						while (iI+2<source.Length && source[iI]=='%')
+						{
+							sHex+=source.Substring(iI+1,2);
+							iI+=3;
+						}
+						if (sHex=="")
+							sResult+=sChar;
+						else
+						{
+							sResult+=Hex2Str (sHex);
+							iI--;
+						}
 						break;
 					case("+") : 
 						sResult+=" ";
@@ -1238,10 +1268,12 @@ namespace Torrimex
 				return iHowLong;
 			}
 
-			for (int iStep=0; iStep<(iHowLong/iFragment); iStep++)
+			for (int iStep=0; iRealElapsed<iHowLong; iStep++)
 			{
-				Thread.Sleep (iFragment);
-				iRealElapsed+=iFragment;
+				// the last fragment is only what is left of the delay
+				int iNap = Math.Min (iFragment, iHowLong-iRealElapsed);
+				Thread.Sleep (iNap);
+				iRealElapsed+=iNap;
 
 				if (bFlag1 || bFlag2 || bFlag3)
 					break; // if done, break
@@ -1570,6 +1602,7 @@ namespace Torrimex
 			}
 
 			if (sSection!="") oINI [sSection]=sBuffer;
+			oIO.CloseFile();
 
 			return oINI;
 		}
@@ -1732,6 +1765,8 @@ namespace Torrimex
 							oArgs [sBuffer.Substring (0, iPos).ToLower().Trim()] = sBuffer.Substring (iPos+1, sBuffer.Length-iPos-1);
 						else
 							oArgs [sBuffer.ToLower().Trim()] = "";
+						// "--x" is not taken again as "-" and "-x"
+						break;
 					}
 
 			return oArgs;
@@ -1893,9 +1928,10 @@ namespace Torrimex
 		/// <returns></returns>
 		public static bool IsPrivateIP (string sIPaddr)
 		{
-			if (sIPaddr.Length<10) return false;
+			if (sIPaddr.Length<7) return false;
 
-			foreach (string sStart in "127.,192.,0.,172.16.,172.31.,10.,169.254.".Split (','))
+			// 192.168.0.0/16 and the whole of 172.16.0.0/12 are private; other 192. and 172. addresses are not
+			foreach (string sStart in "127.,192.168.,0.,172.16.,172.17.,172.18.,172.19.,172.20.,172.21.,172.22.,172.23.,172.24.,172.25.,172.26.,172.27.,172.28.,172.29.,172.30.,172.31.,10.,169.254.".Split (','))
 				if (sIPaddr.StartsWith (sStart)) return true;
 
 			return false;

@@ -160,8 +160,10 @@ namespace Torrimex
                     if (iLine > 0) // header
                     {
                         m = rHeader.Match(sLine);
+                        // set, not added, as a request is parsed again when more of it arrives, and a
+                        // header may come twice (the last one counts)
                         if (m.Success)
-                            oHeaders.Add(m.Groups[1].Value.Trim().ToLower(), m.Groups[2].Value.Trim());
+                            oHeaders[m.Groups[1].Value.Trim().ToLower()] = m.Groups[2].Value.Trim();
                     }
                     else // first URL part
                     {
@@ -199,13 +201,18 @@ namespace Torrimex
             if (!bHeader) // all headers were obtained so we should work on query string first
             {
                 int p1 = 0;
+                int iContentLength = 0;
 
                 if (sRequestMethod == "POST")
                 {
                     // these are post parameters
                     
                     p1 = (int)(oBR.BaseStream.Length - oBR.BaseStream.Position);
+                    // a missing or bad content-length means no body
+                    int.TryParse((string)oHeaders["content-length"], out iContentLength);
 
+                    // the body is read again from the start each time the request is parsed
+                    oBinData.SetLength(0);
                     if (p1 > 0)
                     {
                         byte[] b = new byte[p1];
@@ -219,7 +226,7 @@ namespace Torrimex
                         {
                             case "application/x-www-form-urlencoded":
                                 // decoded only once the whole body is here
-                                if (p1 >= int.Parse((string)oHeaders["content-length"]))
+                                if (p1 >= iContentLength)
                                     ProcessQueryString(System.Text.Encoding.Default.GetString(oBinData.GetBuffer(), 0, (int)oBinData.Length));
                                 break;
                             case "application/octet-stream":
@@ -235,7 +242,7 @@ namespace Torrimex
                 
                 // let's see if we've got all we need (in case of GET we are done, in case of post we should have all bytes)
 
-                if ((bPostData && (p1 >= int.Parse((string)oHeaders["content-length"]))) || !bPostData)
+                if ((bPostData && (p1 >= iContentLength)) || !bPostData)
                     bFullRequest = true;
                 
             }
