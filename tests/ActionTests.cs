@@ -121,7 +121,7 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Answers direct requests on one connection as the super node does, each after 1.5 s when late
+		/// Answers direct requests on one connection as the super node does, each after 2.5 s when late
 		/// </summary>
 		static void ServeDirect(Socket oSocket,bool bLate)
 		{
@@ -134,7 +134,7 @@ namespace Tests
 					for (int iRead=0;iRead<bData.Length;)
 						iRead+=oSocket.Receive(bData,iRead,bData.Length-iRead,SocketFlags.None);
 					if (bLate)
-						Thread.Sleep(1500);
+						Thread.Sleep(2500);
 					byte[] bReply=SuperNode.SuperNode.Answer(new MemoryStream(bData)).ToArray();
 					oSocket.Send(BitConverter.GetBytes(bReply.Length));
 					oSocket.Send(bReply);
@@ -178,7 +178,7 @@ namespace Tests
 			ActionRequest oFirst=oAM.CreateAction(ActionType.UploadDataBarrel);
 			oFirst.AddData("FileName","first.hk");
 			Assert.Equal(ActionResponseCode.InternalError,oAM.SendAction(oFirst).iResponseCode);
-			Thread.Sleep(1000);
+			Thread.Sleep(2000);
 			ActionRequest oSecond=oAM.CreateAction(ActionType.UploadDataBarrel);
 			oSecond.AddData("FileName","second.hk");
 			oRes=oAM.SendAction(oSecond);
