@@ -525,9 +525,18 @@ public class HKom
     oIn.OpenFileForBinaryReading ( sFileName );
 
     HKomHeader oHKH = new HKomHeader ();
-    oHKH.ReadHeader ( oIn.oBR );
-    oDict = new HKomDict ( GLOBAL_DICT_CAPACITY, true );
-    oDict.LoadDict ( oIn.oBR );
+    try
+    {
+      oHKH.ReadHeader ( oIn.oBR );
+      oDict = new HKomDict ( GLOBAL_DICT_CAPACITY, true );
+      oDict.LoadDict ( oIn.oBR );
+    }
+    catch
+    {
+      // the caller's loop goes on to the next file, so this one is released first
+      oIn.CloseFile ();
+      throw;
+    }
     // The first item's position, just past the header and dictionary. The second pass seeks back
     // here.
     long lMarker = oIn.oBR.BaseStream.Position;
