@@ -617,7 +617,7 @@ namespace Torrimex
     /// </summary>
     private void AsyncExecNextStep()
     {
-      AdvHttpWebRequestDelegate Caller = new AdvHttpWebRequestDelegate(AdvHttpWebRequest.KnobOffFrameWork);
+      AdvHttpWebRequestDelegate Caller = new AdvHttpWebRequestDelegate(AdvHttpWebRequest.DoNothing);
       // The empty delegate is invoked only so that ExecNextStep runs on a thread-pool thread once
       // it completes, which gets the work off the caller's thread.
       Caller.BeginInvoke("",new AsyncCallback(AdvHttpWebRequest.ExecNextStep), this);
@@ -634,7 +634,7 @@ namespace Torrimex
       return oError!=Torrimex.AdvHttpError.None;
     }
 
-    static private void KnobOffFrameWork(string sVoid)
+    static private void DoNothing(string sVoid)
     {
     }
 

@@ -672,13 +672,13 @@ namespace Torrimex
 						// Check for paramN pragma
 						MatchCollection oMatches=oParams.Matches(sL);
 			
-						IEnumerator oMatches_=oMatches.GetEnumerator();
+						IEnumerator oMatchEnumerator=oMatches.GetEnumerator();
 						Hashtable oReplacements=new Hashtable();
-						Hashtable oReplacements2=new Hashtable();
+						Hashtable oTwoDigitReplacements=new Hashtable();
 			
-						while (oMatches_.MoveNext()) 
+						while (oMatchEnumerator.MoveNext()) 
 						{
-							Match oMatch = (Match)oMatches_.Current;
+							Match oMatch = (Match)oMatchEnumerator.Current;
 							if (oMatch.Success==true) 
 							{
 								if(asParams==null || asParams.Length==0)
@@ -718,18 +718,18 @@ namespace Torrimex
 
 								// Two-digit parameters have to be replaced first
 								if (iIndex >= 9)
-									oReplacements2[sParam] = sReplacement;
+									oTwoDigitReplacements[sParam] = sReplacement;
 								else
 									oReplacements[sParam] = sReplacement;
 							}
 						}
 
 						// Two-digit parameters have to be replaced first
-						if (oReplacements2.Count > 0)
+						if (oTwoDigitReplacements.Count > 0)
 						{
-							foreach(string sParam in oReplacements2.Keys)
+							foreach(string sParam in oTwoDigitReplacements.Keys)
 							{
-								sL=sL.Replace(sParam,(string)oReplacements2[sParam]);
+								sL=sL.Replace(sParam,(string)oTwoDigitReplacements[sParam]);
 							}
 						}
 
@@ -746,7 +746,7 @@ namespace Torrimex
 			
 						// Close
 						oMatches=null;
-						oMatches_=null;
+						oMatchEnumerator=null;
 					}
 				}
 
@@ -1003,10 +1003,10 @@ namespace Torrimex
 				{
 					sCSV="";
 
-					int i2=0;
+					int iCol=0;
 					foreach(string sColName in aCols)
 					{
-						if(i2>0)
+						if(iCol>0)
 						{
 							sCSV+=cDelim;
 						}
@@ -1020,7 +1020,7 @@ namespace Torrimex
 
 						sCSV+=sValue;
 
-						i2++;
+						iCol++;
 					}
 					oOut.WriteLine(sCSV);
 				}

@@ -219,18 +219,18 @@ namespace Torrimex
 		/// <summary>
 		/// general purpose routine that opens files for reading in (basically just a 2-in1-function)
 		/// </summary>
-		public bool OpenFileForReading(string pp_sFileName)
+		public bool OpenFileForReading(string p_sFileName)
 		{
-			return IntOpenFileForReading(pp_sFileName,false);
+			return IntOpenFileForReading(p_sFileName,false);
 		}
 
 		/// <summary>
 		/// open file for reading in binary format - you should only worry about it if you
 		/// want to read 7-bit encoded integers/string via ReadXX methods
 		/// </summary>
-		public bool OpenFileForBinaryReading(string pp_sFileName)
+		public bool OpenFileForBinaryReading(string p_sFileName)
 		{
-			return IntOpenFileForReading(pp_sFileName,true);
+			return IntOpenFileForReading(p_sFileName,true);
 		}
 
 		/// <summary>
@@ -309,7 +309,7 @@ namespace Torrimex
 		/// <summary>
 		/// the actual logic behind opening files
 		/// </summary>
-		private bool IntOpenFileForReading(string ppp_sFileName,bool bBinary)
+		private bool IntOpenFileForReading(string p_sFileName,bool bBinary)
 		{
 			// Closes anything opened earlier, including deleting a previously extracted RAR file,
 			// before the per-file state is reset.
@@ -318,7 +318,7 @@ namespace Torrimex
 			bDeleteOnClose=false;
 			bClosed=false;
 
-			string sUNC=Utils.PlatformiseFileName(ppp_sFileName);
+			string sUNC=Utils.PlatformiseFileName(p_sFileName);
 
 			string sFileName=Path.GetFileName(sUNC);
 
@@ -414,7 +414,7 @@ namespace Torrimex
 						oFileStream.Close();
 						oFileStream=null;
 					}
-					oFileStream=GetStreamToRARedFile(ppp_sFileName);
+					oFileStream=GetStreamToRARedFile(p_sFileName);
 					break;
 			}
 			
@@ -450,9 +450,9 @@ namespace Torrimex
 		/// general function should be used to open files for writing - also resest in-memory compression
 		/// file stream, i.e. write contents to file for GZIP, BZIP2 and ZIP files
 		/// </summary>
-		public bool OpenNewFileForWriting(string pp_sFileName)
+		public bool OpenNewFileForWriting(string p_sFileName)
 		{
-			string sUNC=Utils.PlatformiseFileName(pp_sFileName);
+			string sUNC=Utils.PlatformiseFileName(p_sFileName);
 
 			// Deleting first makes OpenFileForWriting take its create branch, so plain files start
 			// empty instead of being appended to.
@@ -521,13 +521,13 @@ namespace Torrimex
 		/// general function should be used to open files for writing - will create
 		/// file if it doesn't exist already, or new IF bInMemoryHome is set via SetInMemoryMode()
 		/// </summary>
-		public bool OpenFileForWriting(string pp_sFileName)
+		public bool OpenFileForWriting(string p_sFileName)
 		{
 			// Closing first means any in-memory buffer from an earlier open is flushed before oMem
 			// is replaced below.
 			CleanUp();
 
-			string sUNC=Utils.PlatformiseFileName(pp_sFileName);
+			string sUNC=Utils.PlatformiseFileName(p_sFileName);
 
 			SetFileType(sUNC);
 

@@ -639,7 +639,7 @@ namespace Torrimex
                 if(iTypesIgnCache==null)
                     throw new Exception("TypesIgn cache not set!");
 
-                if(iTypesIgnCache2==null)
+                if(iLiteralsIgnCache==null)
                     throw new Exception("TypesIgn2 cache not set!");
 
             
@@ -659,7 +659,7 @@ namespace Torrimex
                     iTypesIgnCache[iIdx,iTagId]=1;
 
                     iTagId=GetLiteralIndex(sPart,ref bLocal);
-                    iTypesIgnCache2[iTagId]=1;
+                    iLiteralsIgnCache[iTagId]=1;
                 }                
             }
         }
@@ -674,7 +674,7 @@ namespace Torrimex
                 if(!bIndexType)
                 {
                     // precalc
-                    if(iTypesIgnCache2[iTypeSubIndex]!=1)
+                    if(iLiteralsIgnCache[iTypeSubIndex]!=1)
                         return true;
                 }
                 else
@@ -726,7 +726,7 @@ namespace Torrimex
 
             // This array is sized to the current number of literals. Literals added later have no
             // slot in it.
-            iTypesIgnCache2=new byte[GetNumberOfLiterals()];
+            iLiteralsIgnCache=new byte[GetNumberOfLiterals()];
 
             int iNum=0;
             bool bLocal=true;
@@ -762,8 +762,8 @@ namespace Torrimex
             CACHED_TYPE_CloseTag=GetTypeIndex("CloseTag");
         }
 
-        private string GetTypeLiteral2(int iTypeID,int iTypeLitID) {return sTypesCache[iTypeID,iTypeLitID];}
-        private int GetTypeIndex2(int iTypeID,int iTypeLitID) {return iTypesCache[iTypeID,iTypeLitID];}
+        private string GetCachedTypeLiteral(int iTypeID,int iTypeLitID) {return sTypesCache[iTypeID,iTypeLitID];}
+        private int GetCachedTypeIndex(int iTypeID,int iTypeLitID) {return iTypesCache[iTypeID,iTypeLitID];}
 
 
         public int GetLiteralIndexForType(int iIndex,string sTypeID)
@@ -835,7 +835,7 @@ namespace Torrimex
                 // The row and column are read straight from the base dictionary's optimised
                 // matrix. Indexes outside its width fall back to a plain literal lookup.
                 if(iIndex<oBaseDict.iMaxTypesCacheElems)
-                    return oBaseDict.GetTypeLiteral2(iTypeID,iIndex);
+                    return oBaseDict.GetCachedTypeLiteral(iTypeID,iIndex);
             }
 
             // even we couldn't find type use non typed string
@@ -1630,7 +1630,7 @@ namespace Torrimex
         /// This array is indexed by plain literal id and marks literals on the untyped non-ignore
         /// list.
         /// </summary>
-        byte[]  iTypesIgnCache2=null;
+        byte[]  iLiteralsIgnCache=null;
 
         string [,] sTypesCache=null;
 

@@ -284,12 +284,12 @@ public class JHH
                             // define var
                         case "define":
                             {
-                                int i2=sValue.IndexOf(' ');
+                                int iSpace=sValue.IndexOf(' ');
                                 
-                                if (i2==-1) 
+                                if (iSpace==-1) 
                                     oVars.SetKey(sValue,"true");
                                 else                                
-                                    oVars.SetKey((sValue.Substring(0,i2)).Trim(),(sValue.Substring(i2,sValue.Length-i2)).Trim());
+                                    oVars.SetKey((sValue.Substring(0,iSpace)).Trim(),(sValue.Substring(iSpace,sValue.Length-iSpace)).Trim());
 
                                 break;
                             }

@@ -58,16 +58,16 @@ public class Logger
 		try
 		{
 			// we try to get the caller code location so we would make our logs easier to trace
-			System.Diagnostics.StackFrame oTheZillaFrame = new System.Diagnostics.StackFrame(2,true);
+			System.Diagnostics.StackFrame oCallerFrame = new System.Diagnostics.StackFrame(2,true);
 
 			// get the method
-			string sMethod=oTheZillaFrame.GetMethod().ToString();
+			string sMethod=oCallerFrame.GetMethod().ToString();
 
 			// get the filename
-			string sFileName=oTheZillaFrame.GetFileName();
+			string sFileName=oCallerFrame.GetFileName();
 	
 			// line number
-			int iLine=oTheZillaFrame.GetFileLineNumber();
+			int iLine=oCallerFrame.GetFileLineNumber();
 
 			sCallersName="["+Path.GetFileName(sFileName)+" line "+iLine+": "+sMethod+"] ";
 		}

@@ -165,7 +165,7 @@ public class PerformanceMonitor
         try
         {
 
-            bool oDisplayQueries=oEasyDB.bMonitorPerformance;
+            bool bDisplayQueries=oEasyDB.bMonitorPerformance;
             oEasyDB.bMonitorPerformance=false;
 
             foreach(PerfMonObj oPM in oSeries.Values)
@@ -181,7 +181,7 @@ public class PerformanceMonitor
                 }
             }
 
-            oEasyDB.bMonitorPerformance=oDisplayQueries;
+            oEasyDB.bMonitorPerformance=bDisplayQueries;
         }
         catch(Exception e)
         {

@@ -499,13 +499,13 @@ namespace Torrimex
      
 
             int iSecs=1;
-            bool bSharer=false; 
+            bool bSkipped=false; 
         
             
             
             for (i = iBasePos; i < oSeries[iPeriod].Count; i += iVariables)
             {
-                bSharer = false;
+                bSkipped = false;
 
                 try
                 {
@@ -531,12 +531,12 @@ namespace Torrimex
                         if (iSecs<=0)
                             iSecs=1;
 
-                        arRet.Add(SubsTractObjects(sCompareType, oObj, oObjLast,iSecs));
+                        arRet.Add(SubtractObjects(sCompareType, oObj, oObjLast,iSecs));
                     }
                     else if (!bDiff)
                         arRet.Add(oObj);
                     else
-                        bSharer=true;
+                        bSkipped=true;
 
                         // Runs for every entry, including the one skipped in diff mode, so the
                         // next difference has a base.
@@ -549,7 +549,7 @@ namespace Torrimex
                 }
 
                 // record the dates
-                if (oDate != null && iDateCount < oDates[iPeriod].Count && !bSharer)
+                if (oDate != null && iDateCount < oDates[iPeriod].Count && !bSkipped)
                     oDate.Add(lDate);
 
                 iDateCount++;
@@ -567,7 +567,7 @@ namespace Torrimex
         /// Only integer types are handled; anything else, including null values, gives -1. Integer
         /// division drops fractions, so a change of 5 over 2 s gives 2.
         /// </summary>
-        private object SubsTractObjects(string sType, object oObj1, object oObj2,int iInterval)
+        private object SubtractObjects(string sType, object oObj1, object oObj2,int iInterval)
         {
             try
             {
@@ -612,7 +612,7 @@ namespace Torrimex
             try
             {
 
-                // best to make it inline with SubsTractObjects!
+                // best to make it inline with SubtractObjects!
 
                 switch (sType)
                 { // we need to do switch in order as much as possible to get values as close to original

@@ -587,15 +587,15 @@ namespace Torrimex
       IncrementDomainCounter(oItem);
 
       // New items are always appended at the end, so earlier offsets in oData stay valid.
-      long wpos=oItems.Seek(0,SeekOrigin.End);
+      long lWritePos=oItems.Seek(0,SeekOrigin.End);
             
       // serialise into memory
       oItem.Serialise(oBW);
 
       // The index into oData is stored per domain, not the byte offset, so GetItem can be handed
       // that index directly.
-      int a=oData.Add((int)wpos);
-      ((ArrayList) oNewURLs[oItem.sShortDomainName]).Add(a);
+      int iDataIndex=oData.Add((int)lWritePos);
+      ((ArrayList) oNewURLs[oItem.sShortDomainName]).Add(iDataIndex);
     }
     #endregion
     #region [PRIVATE] void ResetData()

@@ -177,12 +177,12 @@ namespace Torrimex
                             sHTTPversion = m.Groups[3].Value.Trim();
                         }
 
-                        int f = sURL.IndexOf('?');
+                        int iQuestionMark = sURL.IndexOf('?');
 
-                        if (f != -1)
+                        if (iQuestionMark != -1)
                         {
-                            sConfigFile = sURL.Substring(0, f);
-                            sQueryString = sURL.Substring(f + 1, sURL.Length - f - 1);
+                            sConfigFile = sURL.Substring(0, iQuestionMark);
+                            sQueryString = sURL.Substring(iQuestionMark + 1, sURL.Length - iQuestionMark - 1);
                         }
                         else
                             sConfigFile = sURL;
@@ -200,22 +200,22 @@ namespace Torrimex
              
             if (!bHeader) // all headers were obtained so we should work on query string first
             {
-                int p1 = 0;
+                int iBodyLength = 0;
                 int iContentLength = 0;
 
                 if (sRequestMethod == "POST")
                 {
                     // these are post parameters
                     
-                    p1 = (int)(oBR.BaseStream.Length - oBR.BaseStream.Position);
+                    iBodyLength = (int)(oBR.BaseStream.Length - oBR.BaseStream.Position);
                     // a missing or bad content-length means no body
                     int.TryParse((string)oHeaders["content-length"], out iContentLength);
 
                     // the body is read again from the start each time the request is parsed
                     oBinData.SetLength(0);
-                    if (p1 > 0)
+                    if (iBodyLength > 0)
                     {
-                        byte[] b = new byte[p1];
+                        byte[] b = new byte[iBodyLength];
                         oBR.Read(b, 0, b.Length);
                         oBinData.Write(b, 0, b.Length);
                     }
@@ -226,7 +226,7 @@ namespace Torrimex
                         {
                             case "application/x-www-form-urlencoded":
                                 // decoded only once the whole body is here
-                                if (p1 >= iContentLength)
+                                if (iBodyLength >= iContentLength)
                                     ProcessQueryString(System.Text.Encoding.Default.GetString(oBinData.GetBuffer(), 0, (int)oBinData.Length));
                                 break;
                             case "application/octet-stream":
@@ -242,7 +242,7 @@ namespace Torrimex
                 
                 // let's see if we've got all we need (in case of GET we are done, in case of post we should have all bytes)
 
-                if ((bPostData && (p1 >= iContentLength)) || !bPostData)
+                if ((bPostData && (iBodyLength >= iContentLength)) || !bPostData)
                     bFullRequest = true;
                 
             }
@@ -258,29 +258,27 @@ namespace Torrimex
             if (sQuery == "" || sQuery == null)
                 return;
 
-			string sCGIest = sQuery;
-			
-			string[] l = sCGIest.Split('&');
+			string[] asPairs = sQuery.Split('&');
 
-			int re;
-			string se;
+			int iEquals;
+			string sName;
 
-			foreach(string t in l)
+			foreach(string sPair in asPairs)
 			{
 				// let's see if we've actually got value (e.g. for boolean flags we wouldn't have one)
-				re = t.IndexOf("=");
+				iEquals = sPair.IndexOf("=");
 
-				se="";
+				sName="";
 
-				if(re==-1)
+				if(iEquals==-1)
 				{
-					se=t;
-					oCGI.SetKey(se,"");
+					sName=sPair;
+					oCGI.SetKey(sName,"");
 				}
 				else
 				{
-					se=t.Substring(0,re);
-					oCGI.SetKey(se,Utils.UrlDecode(t.Substring(se.Length+1,t.Length-se.Length-1)));
+					sName=sPair.Substring(0,iEquals);
+					oCGI.SetKey(sName,Utils.UrlDecode(sPair.Substring(sName.Length+1,sPair.Length-sName.Length-1)));
 				}
 			}
 
@@ -292,11 +290,11 @@ namespace Torrimex
 		{
 			// let's get remote host/port
 
-			string[] l;
+			string[] asParts;
 
-			l = sHost.Split(':');
+			asParts = sHost.Split(':');
 
-			oCGI.SetKey("REMOTE_ADDR",l[0]);
+			oCGI.SetKey("REMOTE_ADDR",asParts[0]);
 
 		}
 
