@@ -600,9 +600,7 @@ namespace Torrimex
 			Hashtable oBindings=new Hashtable();
 
 			// Split in one or more pieces on the separator char
-			string sQueryOrig=sSQL;
-
-			string[] sqList=sQueryOrig.Split(COMMAND_SEPARATOR);
+			string[] sqList=sSQL.Split(COMMAND_SEPARATOR);
 			
 			foreach(string sQuery in sqList)
 			{

@@ -34,7 +34,7 @@ public class HKom
   /// Holds hashes of every chunk seen once. A second sighting promotes the chunk into the global
   /// dictionary.
   /// </summary>
-  TinyHashtable oGlobalChunks = new TinyHashtable ((object)0, 100000, TinyHashtableModel.Enormous);
+  TinyHashtable oGlobalChunks = new TinyHashtable (0, 100000, TinyHashtableModel.Enormous);
   long lGlobalMatchedBytes = 0;
   public bool bGlobalise = false;
   /// <summary>
@@ -138,7 +138,7 @@ public class HKom
       oGlobalChunks.Close ();
       oGlobalChunks = null;
     }
-    oGlobalChunks = new TinyHashtable ((object)0, 100000, TinyHashtableModel.Big );
+    oGlobalChunks = new TinyHashtable (0, 100000, TinyHashtableModel.Big );
     oGlobalChunks.bUseFastCRC64 = true;
     lGlobalMatchedBytes = 0;
   }
@@ -717,7 +717,7 @@ public class HKom
         {
           Utils.Write ( "({0} skipped/{1} parsed/{2} KB chunks/ {3} GDictEn / {4} secs / {5} KB)",
             iCntSkip, iCnt, lGlobalMatchedBytes / 1024, oDict.GetNumberOfLiterals (),
-            (DateTime.Now.Ticks - oLast.Ticks) / 10000000, lUncompressed / 1024 );
+            (DateTime.Now.Ticks - oLast.Ticks) / TimeSpan.TicksPerSecond, lUncompressed / 1024 );
           oLast = DateTime.Now;
           lUncompressed = 0;
         }

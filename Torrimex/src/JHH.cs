@@ -378,10 +378,7 @@ public class JHH
     */
     public string EvalExpr(string sExpr,WebRequest oWebReq)
     {
-        string sVal=sExpr;
-        string[] s;	
-
-        s=sVal.Split('^');
+        string[] s=sExpr.Split('^');
         if (s.Length<=1) 
         {
             return(GetVarValue(sExpr,oWebReq));	

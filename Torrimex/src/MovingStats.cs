@@ -36,7 +36,7 @@ namespace Torrimex
 
         private bool IsSameSecond(long lTicks1, long lTicks2)
         {
-            if (lTicks1 / 10000000 == lTicks2 / 10000000)
+            if (lTicks1 / TimeSpan.TicksPerSecond == lTicks2 / TimeSpan.TicksPerSecond)
                 return true;
 
             return false;

@@ -53,7 +53,7 @@ public class ProgressIndicator
     {
         if (bConOut) 
         {
-            float fSecs=(float)((DateTime.Now.Ticks-lStartTicks)*1.0/10000000);
+            float fSecs=(float)((DateTime.Now.Ticks-lStartTicks)*1.0/TimeSpan.TicksPerSecond);
             Utils.WriteLine(" done: {0} in {1} secs",lCounter,fSecs);
         }
     }

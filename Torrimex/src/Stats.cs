@@ -201,7 +201,7 @@ namespace Torrimex
                             oDateLast = (DateTime)oPeriodLastUpdate[sPeriod];
 
                         // secs are already set - get 100 nanosecs into seconds
-                        long lSecsDiff = (oDateNow.Ticks - oDateLast.Ticks - iIntervalSecs*10000000L) / 10000000;
+                        long lSecsDiff = (oDateNow.Ticks - oDateLast.Ticks - iIntervalSecs*TimeSpan.TicksPerSecond) / TimeSpan.TicksPerSecond;
 
                         // do update if this is right moment re period for this one item
                         // or if the period is the same as timer callback then just set everything
@@ -482,7 +482,7 @@ namespace Torrimex
                 try
                 {
                     if (oSeries[iPeriod].Count>iVarPos)
-                        sCompareType = (string)oSeries[iPeriod][iVarPos].GetType().ToString().ToLower(); // get type to do some math faster
+                        sCompareType = oSeries[iPeriod][iVarPos].GetType().ToString().ToLower(); // get type to do some math faster
 
                     if (iStartFrom>0)
                     {
@@ -520,7 +520,7 @@ namespace Torrimex
                         try
                         {
                             // get it as number of seconds (nano-secs portion)
-                            iSecs=(int)((lDate-lDateLast)/10000000);
+                            iSecs=(int)((lDate-lDateLast)/TimeSpan.TicksPerSecond);
                         }
                         catch
                         {
@@ -582,13 +582,13 @@ namespace Torrimex
                     case "system.uint16":
                         return (ushort)((ushort)oObj1 - (ushort)oObj2) / iInterval;
                     case "system.int32":
-                        return (int)((int)oObj1 - (int)oObj2) / iInterval;
+                        return ((int)oObj1 - (int)oObj2) / iInterval;
                     case "system.uint32":
-                        return (uint)((uint)oObj1 - (uint)oObj2) / (uint)iInterval;
+                        return ((uint)oObj1 - (uint)oObj2) / (uint)iInterval;
                     case "system.int64":
-                        return (long)((long)oObj1 - (long)oObj2) / iInterval;
+                        return ((long)oObj1 - (long)oObj2) / iInterval;
                     case "system.uint64":
-                        return (ulong)((ulong)oObj1 - (ulong)oObj2) / (uint)iInterval;
+                        return ((ulong)oObj1 - (ulong)oObj2) / (uint)iInterval;
                     default:
                         throw new Exception("Unsupported type " + sType + " for object substruction!");
                 }

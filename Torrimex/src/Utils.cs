@@ -927,20 +927,14 @@ namespace Torrimex
 		/// <returns></returns>
 		public static string Hex2Str(string HexSource) 
 		{
-			string retvalue = "";
-
 			byte[] array = new byte[HexSource.Length / 2];
 
 			for(int Pos = 0; Pos < HexSource.Length; Pos += 2)
 			{
-				string ThisVal = Convert.ToInt32(HexSource.Substring(Pos,2),16).ToString();
 				array[Pos / 2] = System.Convert.ToByte(HexSource.Substring(Pos,2),16);
 			}
 
-			retvalue= Encoding.Default.GetString (array);
-			array = null;
-
-			return retvalue;
+			return Encoding.Default.GetString (array);
 		}
 
 		/// <summary>
