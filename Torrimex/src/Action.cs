@@ -371,7 +371,7 @@ namespace Torrimex
 		public void LoadFromStream(MemoryStream oStream)
 		{
 			MemoryStream oData=null;
-			MemoryStream oMSTemp1=null;
+			MemoryStream oEncrypted=null;
 			BinaryReader oInput=null;
 
 			if ( oStream.Length==0 ) throw new Exception("No data!");
@@ -391,11 +391,10 @@ namespace Torrimex
 				if ( oVersion.bBinData ) iDataLen=oInput.ReadUInt16();
 				else iDataLen=(ushort)(oStream.Length-1);
 
-				long iStartPosition=oStream.Position;
-				oMSTemp1=new MemoryStream();
-				Utils.CopyBuffer(oStream,oMSTemp1,iDataLen);
+				oEncrypted=new MemoryStream();
+				Utils.CopyBuffer(oStream,oEncrypted,iDataLen);
 
-				oData=Utils.DecryptData(sCodePassword,oMSTemp1);
+				oData=Utils.DecryptData(sCodePassword,oEncrypted);
 				oData.Position=0;
 				BinaryReader oI=new BinaryReader(oData);
 				
@@ -446,10 +445,10 @@ namespace Torrimex
 					oData=null;
 				}
 
-				if ( oMSTemp1!=null )
+				if ( oEncrypted!=null )
 				{
-					oMSTemp1.Close();
-					oMSTemp1=null;
+					oEncrypted.Close();
+					oEncrypted=null;
 				}
 
 				oInput=null;
